@@ -15,7 +15,7 @@ namespace ObneVia.Core
     {
         private static List<PrinterModel>? _models;
         private static readonly HttpClient httpClient;
-        private const string StaticJsonUrl = "https://models.example/modelos.json";
+        internal const string StaticJsonUrl = "https://models.example/modelos.json";
 
         static ModelManager()
         {
@@ -36,7 +36,7 @@ namespace ObneVia.Core
 
             try
             {
-                HttpResponseMessage response = await httpClient.GetAsync(StaticJsonUrl);
+                HttpResponseMessage response = await httpClient.GetAsync(RegistryConfig.GetModelsUrl());
                 response.EnsureSuccessStatusCode();
 
                 string jsonContent = await response.Content.ReadAsStringAsync();

@@ -41,6 +41,7 @@ public static class RegistryConfig
     
     // Configurações de atualização
     private const string UpdateUrlValueName = "UpdateUrl";
+    private const string ModelsUrlValueName = "ModelsUrl";
     /// <summary>
     /// InstalledVersion and PendingUpdate are plain strings with no default; readers get null when
     /// the value is absent.
@@ -357,6 +358,31 @@ public static class RegistryConfig
         }
         
         return DefaultUpdateUrl;
+    }
+    
+    /// <summary>
+    /// Obtém a URL do catálogo de modelos (padrão: a URL fixa de ModelManager)
+    /// </summary>
+    public static string GetModelsUrl()
+    {
+        try
+        {
+            using var key = OpenReadKey();
+            if (key != null)
+            {
+                var value = key.GetValue(ModelsUrlValueName, ModelManager.StaticJsonUrl);
+                if (value != null)
+                {
+                    return value.ToString()!;
+                }
+            }
+        }
+        catch (Exception ex)
+        {
+            System.Diagnostics.Debug.WriteLine($"Erro ao ler ModelsUrl do Registry: {ex.Message}");
+        }
+        
+        return ModelManager.StaticJsonUrl;
     }
     
     /// <summary>

@@ -1,5 +1,6 @@
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Logging;
 using System;
 using System.Diagnostics;
 using ObneVia.Service;
@@ -8,6 +9,7 @@ try
 {
     var host = Host.CreateDefaultBuilder(args)
         .UseWindowsService()
+        .ConfigureLogging(logging => logging.AddFile(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "ObneVia", "Logs", "ObneViaService-{Date}.log")))
         .ConfigureServices(services =>
         {
             services.AddHostedService<AutoUpdateWorker>();

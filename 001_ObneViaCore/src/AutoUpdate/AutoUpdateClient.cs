@@ -156,6 +156,9 @@ public class AutoUpdateClient : IDisposable
                 }
             }
 
+            // Fecha o arquivo antes de conferir o hash (o buffer ainda não gravado mudaria o hash)
+            await fileStream.DisposeAsync();
+
             // Reporta 100% no final
             OnDownloadProgress(totalBytesRead, totalBytes, 100);
             OnStatusChanged("Download concluído. Verificando integridade...");

@@ -179,7 +179,7 @@ public class AutoUpdateWorker : BackgroundService
         LogInfo("O serviço será reiniciado automaticamente após a instalação.");
 
         // Aplica a atualização silenciosamente (sem interação do usuário)
-        var success = await updateClient.ApplyUpdateAsync(downloadResult.FilePath, updateInfo, showInterface: false);
+        var success = await updateClient.ApplyUpdateAsync(downloadResult.FilePath, updateInfo);
 
         if (success)
         {

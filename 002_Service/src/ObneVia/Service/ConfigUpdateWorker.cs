@@ -168,24 +168,24 @@ namespace ObneVia.Service
                     MonitoredPrinter updatedPrinter = null;
                     // The starting value only matters when no branch sets a printer, and then no
                     // event is raised, so the default never reaches listeners.
-                    PrinterUpdateType updateType = PrinterUpdateType.NewPrinter;
+                    PrinterUpdateType updateType = PrinterUpdateType.Added;
                     
                     // Processa cada tipo de atualização
                     switch (updateResponse.Tipo?.ToLower())
                     {
                         case "add_new":
                             updatedPrinter = await ProcessAddNewPrinter(updateResponse.Dados);
-                            updateType = PrinterUpdateType.NewPrinter;
+                            updateType = PrinterUpdateType.Added;
                             break;
                             
                         case "change_ip":
                             updatedPrinter = await ProcessChangeIP(updateResponse.Dados);
-                            updateType = PrinterUpdateType.IpChange;
+                            updateType = PrinterUpdateType.IpChanged;
                             break;
                             
                         case "change_model":
                             updatedPrinter = await ProcessChangeModel(updateResponse.Dados);
-                            updateType = PrinterUpdateType.ModelChange;
+                            updateType = PrinterUpdateType.ModelChanged;
                             break;
                             
                         default:
