@@ -9,7 +9,8 @@ NS=obnevia
 RUN=/run/obnevia
 PY=/usr/bin/python3
 [ -x "$PY" ] || PY="$(command -v python3)"
-export PATH="$ROOT/stubs/bin:$PATH"   # cmd.exe do stand-in (stubs/bin) para os programas no namespace
+export PATH="$ROOT/stubs/bin:$PATH"
+export OBNEVIA_SPOOL_DIR="${OBNEVIA_SPOOL_DIR:-/tmp/obnevia-spool}"   # filas do spooler (stubs/winspool)   # cmd.exe do stand-in (stubs/bin) para os programas no namespace
 
 ns_up() { [ -e "/run/netns/$NS" ]; }
 vivo() { [ -f "$1" ] && kill -0 "$(cat "$1")" 2>/dev/null; }
@@ -26,7 +27,7 @@ iniciar() {
 
 up() {
     trava
-    mkdir -p "$RUN" "/etc/netns/$NS"
+    mkdir -p "$RUN" "/etc/netns/$NS" "$OBNEVIA_SPOOL_DIR/HP LaserJet Pro M404dn"
     printf '127.0.0.1 localhost api.teste.br\n::1 localhost\n' >"/etc/netns/$NS/hosts"
     if ! ns_up; then
         ip netns add "$NS"
@@ -42,12 +43,16 @@ up() {
         p="$(dirname "$p")"; nome="$(basename "$p")"
         ip_imp="$(sed -n 's/^agentaddress udp:\([0-9.]*\):161.*/\1/p' "$p/snmpd.conf")"
         ip -n "$NS" addr show dev obv0 | grep " $ip_imp/" >/dev/null || ip -n "$NS" addr add "$ip_imp/24" dev obv0
+        # O ping do Mono resolve o nome do endereço: cada impressora tem o seu no hosts do namespace.
+        echo "$ip_imp $nome" >>"/etc/netns/$NS/hosts"
         mkdir -p "$RUN/$nome"
         conf="$RUN/$nome/snmpd.conf"
+        # O estado editável (contadores etc.) fica em $RUN/<impressora>/estado.txt, copiado no primeiro up.
+        [ -f "$RUN/$nome/estado.txt" ] || cp "$p/estado.txt" "$RUN/$nome/estado.txt"
         printf 'rocommunity public\ndontLogTCPWrappersConnects yes\n' >"$conf"
         # Um "pass_persist" por subárvore (7 primeiros números) que os OIDs do estado usam.
         for raiz in $(grep -oE '^\.?1(\.[0-9]+){6,}' "$p/estado.txt" | sed 's/^\.//' | cut -d. -f1-7 | sort -u); do
-            echo "pass_persist .$raiz $PY $ROOT/stubs/printer/snmp-pass.py $p/estado.txt .$raiz" >>"$conf"
+            echo "pass_persist .$raiz $PY $ROOT/stubs/printer/snmp-pass.py $RUN/$nome/estado.txt .$raiz" >>"$conf"
         done
         if ! vivo "$RUN/$nome/snmpd.pid"; then
             # Só os módulos de um agente de impressora: sistema, interfaces e os "pass_persist".
@@ -55,7 +60,7 @@ up() {
                 -I system_mib,snmp_mib,vacm_conf,vacm_vars,pass_persist,interface,ifTable,ifXTable \
                 -p "$RUN/$nome/snmpd.pid" -Lf "$RUN/$nome/snmpd.log" 9<&-
         fi
-        iniciar "$nome-web" "$PY" "$ROOT/stubs/printer/web.py" "$ip_imp" "$p"
+        iniciar "$nome-web" "$PY" "$ROOT/stubs/printer/web.py" "$ip_imp" "$p" "$RUN/$nome/estado.txt"
         portas+=("$ip_imp:80")
     done
     if [ -f "$ROOT/stubs/api/server.py" ]; then

@@ -1,17 +1,17 @@
 #!/usr/bin/env python3
 # Faz as vezes da página web de uma impressora de rede: serve os arquivos de www/ da impressora
 # na porta 80 do seu endereço, trocando {{CHAVE}} pelo valor atual no arquivo de estado.
-# Uso: web.py ENDERECO PASTA_DA_IMPRESSORA
+# Uso: web.py ENDERECO PASTA_DA_IMPRESSORA ARQUIVO_DE_ESTADO
 import os, re, sys
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 
-endereco, pasta = sys.argv[1], os.path.realpath(sys.argv[2])
+endereco, pasta, arquivo_estado = sys.argv[1], os.path.realpath(sys.argv[2]), sys.argv[3]
 www = os.path.join(pasta, "www")
 tipos = {".html": "text/html", ".htm": "text/html", ".xml": "text/xml", ".json": "application/json"}
 
 def estado():
     valores = {}
-    with open(os.path.join(pasta, "estado.txt"), encoding="utf-8") as f:
+    with open(arquivo_estado, encoding="utf-8") as f:
         for linha in f:
             partes = linha.strip().split(None, 2)
             if len(partes) >= 2 and not partes[0].startswith("#"):

@@ -1,0 +1,93 @@
+using System.Net;
+using System.Net.Sockets;
+using Microsoft.Extensions.Logging;
+using Newtonsoft.Json.Linq;
+using ObneVia.Core;
+using ObneVia.Service;
+using Xunit;
+
+namespace ObneVia.Tests
+{
+    // Bilhetagem pelo spooler substituto (stubs/winspool) e pela HP de teste (10.77.0.5): roda só dentro do namespace.
+    public class PrintJobTests
+    {
+        private static readonly string Estado = "/run/obnevia/hp-m404dn/estado.txt";
+        private const string LinhaContador = "1.3.6.1.2.1.43.10.2.1.4.1.1 counter ";
+
+        // Guarda as mensagens do worker e avisa quando o contador ANTES foi lido.
+        private class LogWorker : ILogger<PrintJobWorker>
+        {
+            public readonly TaskCompletionSource Antes = new(TaskCreationOptions.RunContinuationsAsynchronously);
+            public IDisposable BeginScope<T>(T state) => null;
+            public bool IsEnabled(LogLevel logLevel) => true;
+            public void Log<T>(LogLevel l, EventId e, T state, Exception ex, Func<T, Exception, string> f)
+            {
+                if (f(state, ex).StartsWith("Contador ANTES")) Antes.TrySetResult();
+            }
+        }
+
+        [Theory]
+        [InlineData(7, 7)]
+        [InlineData(-3, 0)] // contador que diminuiu é cobrado como 0
+        public async Task JobNaFila_EnviaPaginasDoContador(int variacao, int paginasEsperadas)
+        {
+            var fila = "Teste " + Guid.NewGuid().ToString("N");
+            var pastaFila = Path.Combine(Environment.GetEnvironmentVariable("OBNEVIA_SPOOL_DIR") ?? "/tmp/obnevia-spool", fila);
+            var registroAntes = Environment.GetEnvironmentVariable("MONO_REGISTRY_PATH");
+            var registro = Directory.CreateTempSubdirectory().FullName;
+            var estadoAntes = File.ReadAllText(Estado);
+            var livre = new TcpListener(IPAddress.Loopback, 0);
+            livre.Start();
+            var porta = ((IPEndPoint)livre.LocalEndpoint).Port;
+            livre.Stop();
+            using var api = new HttpListener();
+            var log = new LogWorker();
+            var worker = new PrintJobWorker(log);
+            Directory.CreateDirectory(pastaFila);
+            try
+            {
+                api.Prefixes.Add($"http://127.0.0.1:{porta}/");
+                api.Start();
+                Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", registro);
+                RegistryConfig.SavePrintJobConfig(new PrintJobMonitorConfig
+                {
+                    IsEnabled = true,
+                    ApiUrl = $"http://127.0.0.1:{porta}/bilhetagem",
+                    ClientIdentifier = "cliente-teste",
+                    PrintersToBill = { new BilledPrinter { QueueName = fila, IpAddress = "10.77.0.5", SerialNumber = "PHBQB04040" } }
+                });
+                File.WriteAllText(Path.Combine(pastaFila, "tmp"), "maria\nPC-01\nrelatorio.pdf\n");
+                File.Move(Path.Combine(pastaFila, "tmp"), Path.Combine(pastaFila, "42"));
+                await worker.StartAsync(CancellationToken.None);
+                await log.Antes.Task.WaitAsync(TimeSpan.FromSeconds(30));
+
+                var linha = estadoAntes.Split('\n').First(s => s.StartsWith(LinhaContador));
+                var contador = long.Parse(linha.Substring(LinhaContador.Length));
+                File.WriteAllText(Estado, estadoAntes.Replace(linha, LinhaContador + (contador + variacao)));
+                File.Delete(Path.Combine(pastaFila, "42"));
+
+                var ctx = await api.GetContextAsync().WaitAsync(TimeSpan.FromSeconds(30));
+                var payload = JObject.Parse(await new StreamReader(ctx.Request.InputStream).ReadToEndAsync());
+                ctx.Response.Close();
+
+                Assert.Equal("POST", ctx.Request.HttpMethod);
+                Assert.Equal(paginasEsperadas, (int)payload["PageCount"]);
+                Assert.Equal(42, (int)payload["JobId"]);
+                Assert.Equal("maria", (string)payload["UserName"]);
+                Assert.Equal("PC-01", (string)payload["MachineName"]);
+                Assert.Equal(fila, (string)payload["PrinterName"]);
+                Assert.Equal("relatorio.pdf", (string)payload["DocumentName"]);
+                Assert.Equal("PHBQB04040", (string)payload["SerialNumber"]);
+                Assert.Equal("cliente-teste", (string)payload["ClientIdentifier"]);
+            }
+            finally
+            {
+                await worker.StopAsync(CancellationToken.None);
+                File.WriteAllText(Estado, estadoAntes);
+                Directory.Delete(pastaFila, true);
+                Directory.Delete(registro, true);
+                Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", registroAntes);
+            }
+        }
+    }
+}
