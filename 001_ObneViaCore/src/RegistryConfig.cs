@@ -195,10 +195,10 @@ public static class RegistryConfig
     {
         try
         {
-            using var key = OpenReadKey();
             // Looked up before the key is checked so that the default URL follows the selected
             // server; this opens the registry a second time.
             int serverNum = GetSelectedServer();
+            using var key = OpenReadKey();
             string defaultUrl = ConstructUrlFromSlug(DefaultSlug, serverNum);
             
             if (key != null)

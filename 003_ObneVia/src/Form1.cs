@@ -624,7 +624,10 @@ namespace ObneVia
 
         private void btnUsbPrinters_Click(object sender, EventArgs e)
         {
-            MessageBox.Show("Funcionalidade ainda em construção!", "Aviso", MessageBoxButtons.OK, MessageBoxIcon.Information);
+            using (var frm = new FormUsbPrinters())
+            {
+                frm.ShowDialog();
+            }
         }
 
         private async void btnReload_Click(object sender, EventArgs e)

@@ -1,0 +1,81 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using ObneVia;
+using ObneVia.Core;
+using Xunit;
+
+// Guarda e devolve o arquivo de impressoras salvas do desenvolvedor em volta de cada teste
+public class HttpConfigTests : IDisposable
+{
+    private static readonly string FilePath = Path.Combine(
+        Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "ObneViaApp", "impressoras_salvas.json");
+    private readonly byte[] _backup;
+
+    public HttpConfigTests()
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(FilePath));
+        _backup = File.Exists(FilePath) ? File.ReadAllBytes(FilePath) : null;
+    }
+
+    public void Dispose()
+    {
+        if (_backup != null) File.WriteAllBytes(FilePath, _backup);
+        else File.Delete(FilePath);
+    }
+
+    private static HttpDataConfig XPathConfig(string xpath) =>
+        new HttpDataConfig { ExtractorType = HttpExtractorType.HtmlXPath, XPath = xpath };
+
+    [Fact]
+    public void Repair_FixesNullMapsNullEntriesAndConfigsThatCannotRun()
+    {
+        var valid = XPathConfig("//td[@id='TotalPageCount']");
+        valid.XPathsToSum = null;
+        var printer = new MonitoredPrinter
+        {
+            OidOverrides = null,
+            HttpDataConfigs = new Dictionary<string, HttpDataConfig>
+            {
+                ["Nulo"] = null,
+                ["SemXPath"] = XPathConfig(" "),
+                ["SomaVazia"] = new HttpDataConfig { ExtractorType = HttpExtractorType.MultiXPathSum },
+                ["ContadorPaginasGeral"] = valid
+            }
+        };
+
+        Assert.True(HttpConfigDebugger.VerifyAndRepairHttpConfigs(printer));
+        Assert.NotNull(printer.OidOverrides);
+        Assert.Equal(new[] { "ContadorPaginasGeral" }, printer.HttpDataConfigs.Keys);
+        Assert.NotNull(valid.XPathsToSum);
+        Assert.False(HttpConfigDebugger.VerifyAndRepairHttpConfigs(printer));
+    }
+
+    [Fact]
+    public void RepairAllPrinters_SavesPrinterWhoseJsonHadNullMaps()
+    {
+        File.WriteAllText(FilePath, "[{\"IpAddress\":\"10.77.0.99\",\"OidOverrides\":null,\"HttpDataConfigs\":null}]");
+
+        string report = HttpConfigDebugger.RepairAllPrinters();
+
+        Assert.Contains("10.77.0.99: reparada", report);
+        var saved = PersistenceManager.LoadPrinters()[0];
+        Assert.NotNull(saved.OidOverrides);
+        Assert.NotNull(saved.HttpDataConfigs);
+    }
+
+    [Fact]
+    public void RemoveHttpConfig_RemovesFromPrinterAndSavedPrinter()
+    {
+        var saved = new MonitoredPrinter { IpAddress = "10.77.0.99" };
+        saved.HttpDataConfigs["ContadorPaginasGeral"] = XPathConfig("//td");
+        PersistenceManager.SavePrinters(new List<MonitoredPrinter> { saved });
+        var open = new MonitoredPrinter { IpAddress = "10.77.0.99" };
+        open.HttpDataConfigs["ContadorPaginasGeral"] = XPathConfig("//td");
+
+        Assert.True(HttpDataManager.RemoveHttpConfig(open, "ContadorPaginasGeral"));
+        Assert.Empty(open.HttpDataConfigs);
+        Assert.Empty(PersistenceManager.LoadPrinters()[0].HttpDataConfigs);
+        Assert.False(HttpDataManager.RemoveHttpConfig(open, "ContadorPaginasGeral"));
+    }
+}
