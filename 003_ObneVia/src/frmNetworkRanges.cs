@@ -450,8 +450,9 @@ namespace ObneVia
 
         private void LoadRange()
         {
+            var endIP = Range.EndIP; // o TextChanged do IP inicial já grava o IP final (ainda vazio) em Range
             txtStartIP.Text = Range.StartIP ?? "";
-            txtEndIP.Text = Range.EndIP ?? "";
+            txtEndIP.Text = endIP ?? "";
             txtDescription.Text = Range.Description ?? "";
             // Setting Checked here overrides the designer default of true. For a new range, the
             // checkbox shows whatever default NetworkRange gives Enabled.
