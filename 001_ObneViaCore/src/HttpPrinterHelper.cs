@@ -113,7 +113,10 @@ namespace ObneVia.Core
             return $"http://{ip}/{(url ?? "").TrimStart('/')}";
         }
 
-        private static async Task<HttpContentResponse> FetchAsync(string ip, HttpDataConfig config)
+        /// <summary>
+        /// Lê a página da configuração (URL alternativa se a principal falhar) e a interpreta conforme o tipo.
+        /// </summary>
+        public static async Task<HttpContentResponse> FetchAsync(string ip, HttpDataConfig config)
         {
             var response = new HttpContentResponse { OriginalUrl = BuildUrl(ip, config.Url) };
             if (!string.IsNullOrEmpty(config.FallbackUrl))

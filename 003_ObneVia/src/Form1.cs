@@ -275,7 +275,7 @@ namespace ObneVia
             return "N/A";
         }
 
-        private async Task<bool> PingDeviceAsync(string ipAddress, int timeout = 1000)
+        internal static async Task<bool> PingDeviceAsync(string ipAddress, int timeout = 1000)
         {
             try
             {
@@ -291,7 +291,7 @@ namespace ObneVia
             }
         }
 
-        private string GetLocalIpPrefix()
+        internal static string GetLocalIpPrefix()
         {
             foreach (var networkInterface in System.Net.NetworkInformation.NetworkInterface.GetAllNetworkInterfaces())
             {

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Net.Http;
 using ObneVia.Core;
 
 namespace ObneVia
@@ -12,8 +11,6 @@ namespace ObneVia
     /// </summary>
     public static class HttpDataManager
     {
-        private static readonly HttpClient httpClient = new HttpClient { Timeout = TimeSpan.FromSeconds(10) };
-
         /// <summary>
         /// Abre o diálogo de configuração; retorna true quando a configuração foi salva.
         /// </summary>
@@ -85,20 +82,17 @@ namespace ObneVia
 
                 btnCarregar.Click += async (s, e) =>
                 {
-                    string url = BuildUrl(printer.IpAddress, txtUrl.Text.Trim());
-                    lblResultado.Text = $"Carregando {url}...";
-                    try
+                    lblResultado.Text = "Carregando página...";
+                    var page = await HttpPrinterHelper.FetchAsync(printer.IpAddress, new HttpDataConfig { Url = txtUrl.Text.Trim() });
+                    if (!page.Success)
                     {
-                        string html = await httpClient.GetStringAsync(url);
-                        rtbHtml.Text = html;
-                        // O seletor guarda o documento lido, então cada página nova recebe um seletor novo
-                        selector = new HtmlElementSelector(rtbHtml);
-                        lblResultado.Text = $"Página carregada ({html.Length} caracteres).";
+                        lblResultado.Text = $"Erro ao carregar página: {page.ErrorMessage}";
+                        return;
                     }
-                    catch (Exception ex)
-                    {
-                        lblResultado.Text = $"Erro ao carregar página: {ex.Message}";
-                    }
+                    rtbHtml.Text = page.Content;
+                    // O seletor guarda o documento lido, então cada página nova recebe um seletor novo
+                    selector = new HtmlElementSelector(rtbHtml);
+                    lblResultado.Text = $"Página carregada ({page.Content.Length} caracteres).";
                 };
 
                 btnSelecao.Click += (s, e) =>
@@ -174,14 +168,6 @@ namespace ObneVia
                 saved.HttpDataConfigs[fieldName] = config;
                 PersistenceManager.SavePrinters(printers);
             }
-        }
-
-        // Mesma regra do HttpPrinterHelper: URL absoluta como está, senão relativa a http://{ip}/
-        private static string BuildUrl(string ip, string url)
-        {
-            if (url.StartsWith("http://", StringComparison.OrdinalIgnoreCase) || url.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
-                return url;
-            return $"http://{ip}/{url.TrimStart('/')}";
         }
     }
 }

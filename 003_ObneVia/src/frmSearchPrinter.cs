@@ -136,7 +136,7 @@ namespace ObneVia
 
             try
             {
-                var addresses = GetAddressesToScan(PersistenceManager.LoadNetworkScanConfig(), GetLocalIpPrefix());
+                var addresses = GetAddressesToScan(PersistenceManager.LoadNetworkScanConfig(), Form1.GetLocalIpPrefix());
                 lblStatus.Text = $"Escaneando {addresses.Count} endereço(s)...";
 
                 var logs = new List<ScanLogEntry>();
@@ -175,22 +175,6 @@ namespace ObneVia
             return Enumerable.Range(1, 254).Select(i => $"{localIpPrefix}.{i}").ToList();
         }
 
-        private static string GetLocalIpPrefix()
-        {
-            // Primeira interface Ethernet/Wi-Fi ativa com IPv4, como na varredura do Form1
-            var address = System.Net.NetworkInformation.NetworkInterface.GetAllNetworkInterfaces()
-                .Where(n => n.OperationalStatus == System.Net.NetworkInformation.OperationalStatus.Up &&
-                            (n.NetworkInterfaceType == System.Net.NetworkInformation.NetworkInterfaceType.Ethernet ||
-                             n.NetworkInterfaceType == System.Net.NetworkInformation.NetworkInterfaceType.Wireless80211))
-                .SelectMany(n => n.GetIPProperties().UnicastAddresses)
-                .FirstOrDefault(a => a.Address.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork);
-            if (address == null)
-                return "192.168.1"; // fallback
-
-            var parts = address.Address.ToString().Split('.');
-            return $"{parts[0]}.{parts[1]}.{parts[2]}";
-        }
-
         /// <summary>
         /// Pinga cada endereço e consulta via SNMP os que responderam. Registra um ScanLogEntry por
         /// endereço em logEntries e devolve as impressoras encontradas.
@@ -209,7 +193,7 @@ namespace ObneVia
                 await semaphore.WaitAsync(cancellationToken);
                 try
                 {
-                    entry.WasSuccess = await PingDeviceAsync(entry.IPAddress, 500);
+                    entry.WasSuccess = await Form1.PingDeviceAsync(entry.IPAddress, 500);
                     if (entry.WasSuccess)
                     {
                         // Série, nome e modelo pelos OIDs padrão
@@ -257,23 +241,6 @@ namespace ObneVia
 
             logEntries.AddRange(entries);
             return printers.Where(p => p != null).ToList();
-        }
-
-        private static async Task<bool> PingDeviceAsync(string ipAddress, int timeout)
-        {
-            try
-            {
-                using (var ping = new System.Net.NetworkInformation.Ping())
-                {
-                    // Com IPAddress: o Mono faz uma consulta DNS reversa para o endereço em texto
-                    var reply = await ping.SendPingAsync(System.Net.IPAddress.Parse(ipAddress), timeout);
-                    return reply.Status == System.Net.NetworkInformation.IPStatus.Success;
-                }
-            }
-            catch
-            {
-                return false;
-            }
         }
 
         private void BtnAdicionar_Click(object sender, EventArgs e)

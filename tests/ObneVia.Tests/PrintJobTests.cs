@@ -1,6 +1,5 @@
 using System.Net;
 using System.Net.Sockets;
-using Microsoft.Extensions.Logging;
 using Newtonsoft.Json.Linq;
 using ObneVia.Core;
 using ObneVia.Service;
@@ -14,18 +13,6 @@ namespace ObneVia.Tests
         private static readonly string Estado = "/run/obnevia/hp-m404dn/estado.txt";
         private const string LinhaContador = "1.3.6.1.2.1.43.10.2.1.4.1.1 counter ";
 
-        // Guarda as mensagens do worker e avisa quando o contador ANTES foi lido.
-        private class LogWorker : ILogger<PrintJobWorker>
-        {
-            public readonly TaskCompletionSource Antes = new(TaskCreationOptions.RunContinuationsAsynchronously);
-            public IDisposable BeginScope<T>(T state) => null;
-            public bool IsEnabled(LogLevel logLevel) => true;
-            public void Log<T>(LogLevel l, EventId e, T state, Exception ex, Func<T, Exception, string> f)
-            {
-                if (f(state, ex).StartsWith("Contador ANTES")) Antes.TrySetResult();
-            }
-        }
-
         [Theory]
         [InlineData(7, 7)]
         [InlineData(-3, 0)] // contador que diminuiu é cobrado como 0
@@ -33,22 +20,20 @@ namespace ObneVia.Tests
         {
             var fila = "Teste " + Guid.NewGuid().ToString("N");
             var pastaFila = Path.Combine(Environment.GetEnvironmentVariable("OBNEVIA_SPOOL_DIR") ?? "/tmp/obnevia-spool", fila);
-            var registroAntes = Environment.GetEnvironmentVariable("MONO_REGISTRY_PATH");
-            var registro = Directory.CreateTempSubdirectory().FullName;
+            using var amb = new Ambiente();
             var estadoAntes = File.ReadAllText(Estado);
             var livre = new TcpListener(IPAddress.Loopback, 0);
             livre.Start();
             var porta = ((IPEndPoint)livre.LocalEndpoint).Port;
             livre.Stop();
             using var api = new HttpListener();
-            var log = new LogWorker();
+            var log = new LogTeste<PrintJobWorker>();
             var worker = new PrintJobWorker(log);
             Directory.CreateDirectory(pastaFila);
             try
             {
                 api.Prefixes.Add($"http://127.0.0.1:{porta}/");
                 api.Start();
-                Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", registro);
                 RegistryConfig.SavePrintJobConfig(new PrintJobMonitorConfig
                 {
                     IsEnabled = true,
@@ -59,7 +44,7 @@ namespace ObneVia.Tests
                 File.WriteAllText(Path.Combine(pastaFila, "tmp"), "maria\nPC-01\nrelatorio.pdf\n");
                 File.Move(Path.Combine(pastaFila, "tmp"), Path.Combine(pastaFila, "42"));
                 await worker.StartAsync(CancellationToken.None);
-                await log.Antes.Task.WaitAsync(TimeSpan.FromSeconds(30));
+                await Ambiente.Esperar(() => log.Tem("Contador ANTES"), 30);
 
                 var linha = estadoAntes.Split('\n').First(s => s.StartsWith(LinhaContador));
                 var contador = long.Parse(linha.Substring(LinhaContador.Length));
@@ -85,8 +70,6 @@ namespace ObneVia.Tests
                 await worker.StopAsync(CancellationToken.None);
                 File.WriteAllText(Estado, estadoAntes);
                 Directory.Delete(pastaFila, true);
-                Directory.Delete(registro, true);
-                Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", registroAntes);
             }
         }
     }
