@@ -9,8 +9,8 @@ NS=obnevia
 RUN=/run/obnevia
 PY=/usr/bin/python3
 [ -x "$PY" ] || PY="$(command -v python3)"
-export PATH="$ROOT/stubs/bin:$PATH"
-export OBNEVIA_SPOOL_DIR="${OBNEVIA_SPOOL_DIR:-/tmp/obnevia-spool}"   # filas do spooler (stubs/winspool)   # cmd.exe do stand-in (stubs/bin) para os programas no namespace
+export PATH="$ROOT/stubs/bin:$PATH"   # cmd.exe do stand-in (stubs/bin) para os programas no namespace
+export OBNEVIA_SPOOL_DIR="${OBNEVIA_SPOOL_DIR:-/tmp/obnevia-spool}"   # filas do spooler (stubs/winspool)
 
 ns_up() { [ -e "/run/netns/$NS" ]; }
 vivo() { [ -f "$1" ] && kill -0 "$(cat "$1")" 2>/dev/null; }

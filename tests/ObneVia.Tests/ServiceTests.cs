@@ -35,6 +35,8 @@ namespace ObneVia.Tests
 
         public Ambiente(params MonitoredPrinter[] impressoras)
         {
+            // Numa máquina nova a pasta de dados ainda não existe (como o PersistenceManager, cria antes)
+            Directory.CreateDirectory(Dados);
             foreach (var a in Arquivos.Select(a => Path.Combine(Dados, a)))
             {
                 _antes[a] = File.Exists(a) ? File.ReadAllText(a) : null;
