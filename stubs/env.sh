@@ -128,6 +128,8 @@ case "$cmd" in
         for _ in $(seq 50); do [ -S /tmp/.X11-unix/X99 ] && break; sleep 0.1; done
         # Impressoras instaladas que o stand-in do WMI (stubs/Wmi) informa
         export OBNEVIA_WMI_JSON="${OBNEVIA_WMI_JSON:-$ROOT/stubs/Wmi/printers.json}"
+        # Fontes do Windows que os formulários pedem (stubs/fonts.conf)
+        export FONTCONFIG_FILE="$ROOT/stubs/fonts.conf"
         DISPLAY=:99 exec ip netns exec "$NS" mono 003_ObneVia/bin/Debug/net48/ObneVia.exe
         ;;
     service)
@@ -146,7 +148,7 @@ case "$cmd" in
         # Testes do aplicativo desktop: no Mono, com o xunit.console do pacote xunit.runner.console.
         dotnet build tests/ObneVia.Desktop.Tests
         pacotes="$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')"
-        ip netns exec "$NS" mono "$pacotes/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" \
+        FONTCONFIG_FILE="$ROOT/stubs/fonts.conf" ip netns exec "$NS" mono "$pacotes/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" \
             tests/ObneVia.Desktop.Tests/bin/Debug/net48/ObneVia.Desktop.Tests.dll || rc=$?
         exit $rc
         ;;
