@@ -40,14 +40,12 @@ namespace ObneVia.Core
                     // A blank file is read as no printers and not treated as a parse error.
                     if (string.IsNullOrWhiteSpace(json))
                         return new List<MonitoredPrinter>();
-                    // Any unreadable or corrupt file silently gives an empty list, so the next
-                    // save overwrites the stored data.
                     return JsonConvert.DeserializeObject<List<MonitoredPrinter>>(json) ?? new List<MonitoredPrinter>();
                 }
-                catch
+                catch (Exception ex)
                 {
-                    // Em caso de erro de leitura/parse, retorna lista vazia
-                    return new List<MonitoredPrinter>();
+                    // Em caso de erro de leitura/parse, não devolve lista vazia: o próximo salvamento apagaria as impressoras do arquivo
+                    throw new IOException($"Erro ao ler as impressoras salvas em {filePath}: {ex.Message}", ex);
                 }
             }
             return new List<MonitoredPrinter>();

@@ -212,9 +212,8 @@ namespace ObneVia.Core
 
             foreach (var result in allResults)
             {
-                // The checks compare the whole string only, so results such as "Erro: ..." are
-                // still stored.
-                if (result.Result != "N/A" && result.Result != "Erro" && result.Result != "Timeout")
+                // Qualquer texto de erro ("Erro", "Erro: ...") fica de fora, como N/A e Timeout.
+                if (result.Result != "N/A" && !result.Result.StartsWith("Erro") && result.Result != "Timeout")
                 {
                     results[result.Key] = result.Result;
                 }

@@ -9,8 +9,8 @@ namespace ObneVia.Core;
 public static class RegistryConfig
 {
     /// <summary>
-    /// Settings live under this one subkey, read from LocalMachine first and CurrentUser second, so
-    /// a value written to one hive is hidden whenever the other hive holds the key.
+    /// Settings live under this one subkey. A value that CurrentUser holds (written there when
+    /// LocalMachine is not writable) is read first; otherwise LocalMachine, then CurrentUser.
     /// </summary>
     private const string RegistryPath = @"SOFTWARE\LorreRel\ObneVia";
     /// <summary>
@@ -98,11 +98,20 @@ public static class RegistryConfig
     }
     
     /// <summary>
-    /// Tenta abrir o registry com fallbacks: LocalMachine → CurrentUser
+    /// Tenta abrir o registry com fallbacks: CurrentUser com o valor → LocalMachine → CurrentUser
     /// </summary>
-    private static RegistryKey? OpenReadKey()
+    private static RegistryKey? OpenReadKey(string valueName)
     {
-        // Tenta LocalMachine primeiro (requer admin, mas é onde o instalador grava)
+        // Valor gravado no CurrentUser (sem acesso de escrita ao LocalMachine, OpenWriteKey grava lá) vale primeiro
+        try
+        {
+            var userKey = Registry.CurrentUser.OpenSubKey(RegistryPath);
+            if (userKey?.GetValue(valueName) != null) return userKey;
+            userKey?.Dispose();
+        }
+        catch { }
+
+        // Depois tenta LocalMachine (requer admin, mas é onde o instalador grava)
         try
         {
             // OpenSubKey returns null when the key is missing, and that null moves the lookup on
@@ -129,7 +138,7 @@ public static class RegistryConfig
     private static RegistryKey? OpenWriteKey()
     {
         // CreateSubKey on LocalMachine needs write access there; without it the write goes to
-        // CurrentUser, which OpenReadKey only reads when LocalMachine has no key at all.
+        // CurrentUser, where OpenReadKey looks for each value first.
         try
         {
             return Registry.LocalMachine.CreateSubKey(RegistryPath);
@@ -156,7 +165,7 @@ public static class RegistryConfig
     {
         try
         {
-            using var key = OpenReadKey();
+            using var key = OpenReadKey(SelectedServerValueName);
             if (key != null)
             {
                 // Convert.ToInt32 accepts a DWORD or a numeric string; a non-numeric string throws
@@ -198,7 +207,7 @@ public static class RegistryConfig
             // Looked up before the key is checked so that the default URL follows the selected
             // server; this opens the registry a second time.
             int serverNum = GetSelectedServer();
-            using var key = OpenReadKey();
+            using var key = OpenReadKey(ValueName);
             string defaultUrl = ConstructUrlFromSlug(DefaultSlug, serverNum);
             
             if (key != null)
@@ -244,7 +253,7 @@ public static class RegistryConfig
     {
         try
         {
-            using var key = OpenReadKey();
+            using var key = OpenReadKey(PrintJobConfigValueName);
             if (key != null)
             {
                 // A missing value and an empty string both lead to the default config further
@@ -295,7 +304,7 @@ public static class RegistryConfig
     {
         try
         {
-            using var key = OpenReadKey();
+            using var key = OpenReadKey(AutoScanValueName);
             if (key != null)
             {
                 var value = key.GetValue(AutoScanValueName, 0);
@@ -340,7 +349,7 @@ public static class RegistryConfig
     {
         try
         {
-            using var key = OpenReadKey();
+            using var key = OpenReadKey(UpdateUrlValueName);
             if (key != null)
             {
                 // The default is returned only when the key exists and lacks the value; the catch
@@ -367,7 +376,7 @@ public static class RegistryConfig
     {
         try
         {
-            using var key = OpenReadKey();
+            using var key = OpenReadKey(ModelsUrlValueName);
             if (key != null)
             {
                 var value = key.GetValue(ModelsUrlValueName, ModelManager.StaticJsonUrl);
@@ -411,7 +420,7 @@ public static class RegistryConfig
     {
         try
         {
-            using var key = OpenReadKey();
+            using var key = OpenReadKey(InstalledVersionValueName);
             if (key != null)
             {
                 var value = key.GetValue(InstalledVersionValueName);
@@ -452,7 +461,7 @@ public static class RegistryConfig
     {
         try
         {
-            using var key = OpenReadKey();
+            using var key = OpenReadKey(PendingUpdateValueName);
             if (key != null)
             {
                 var value = key.GetValue(PendingUpdateValueName);
@@ -515,7 +524,7 @@ public static class RegistryConfig
     {
         try
         {
-            using var key = OpenReadKey();
+            using var key = OpenReadKey(AutoUpdateEnabledValueName);
             if (key != null)
             {
                 var value = key.GetValue(AutoUpdateEnabledValueName, 1);
@@ -558,7 +567,7 @@ public static class RegistryConfig
     {
         try
         {
-            using var key = OpenReadKey();
+            using var key = OpenReadKey(LastUpdateCheckValueName);
             if (key != null)
             {
                 var value = key.GetValue(LastUpdateCheckValueName);

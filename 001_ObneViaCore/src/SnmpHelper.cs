@@ -337,8 +337,7 @@ public static class SnmpHelper
                         }
                         else
                         {
-                            // Nenhum resultado obtido nesta tentativa
-                            currentOid = IncrementOid(currentOid);
+                            // Nenhum resultado obtido nesta tentativa: a outra versão tenta o mesmo OID
                             consecutiveFailures++;
                         }
                     }

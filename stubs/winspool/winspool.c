@@ -3,7 +3,7 @@
  * o PrintJobMonitor do ObneVia.Core no Linux. A mesma biblioteca é copiada como winspool.drv.so e
  * kernel32.dll.so. Cada fila é uma pasta $OBNEVIA_SPOOL_DIR/<nome da fila> (padrão /tmp/obnevia-spool);
  * cada job é um arquivo nomeado pelo seu id numérico com três linhas: usuário, máquina, documento.
- * JOB_INFO_2 segue o layout declarado em 001_ObneViaCore/src/Printing/Win32PrintApi.cs. */
+ * JOB_INFO_2 segue o layout do JOB_INFO_2W do Windows. */
 #include <dirent.h>
 #include <errno.h>
 #include <stdint.h>
@@ -20,11 +20,14 @@ typedef struct { uint16_t wYear, wMonth, wDayOfWeek, wDay, wHour, wMinute, wSeco
 
 typedef struct {
     uint32_t JobId;
-    WCHAR *pPrinterName, *pMachineName, *pUserName, *pDocument, *pDataType, *pStatus;
+    WCHAR *pPrinterName, *pMachineName, *pUserName, *pDocument, *pNotifyName, *pDataType, *pPrintProcessor,
+          *pParameters, *pDriverName;
+    void *pDevMode;
+    WCHAR *pStatus;
+    void *pSecurityDescriptor;
     uint32_t Status, Priority, Position, StartTime, UntilTime, TotalPages, Size;
     SYSTEMTIME Submitted;
     uint32_t Time, PagesPrinted;
-    void *pParameters, *pDevMode, *pSecurityDescriptor;
 } JOB_INFO_2;
 
 typedef struct { char dir[4096]; char name[1024]; } PRINTER;

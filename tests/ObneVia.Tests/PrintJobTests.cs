@@ -1,7 +1,9 @@
+using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Sockets;
 using Newtonsoft.Json.Linq;
 using ObneVia.Core;
+using ObneVia.Core.Printing;
 using ObneVia.Service;
 using Xunit;
 
@@ -71,6 +73,26 @@ namespace ObneVia.Tests
                 File.WriteAllText(Estado, estadoAntes);
                 Directory.Delete(pastaFila, true);
             }
+        }
+
+        [Fact]
+        public async Task Monitor_VariosJobsNaFila_LeCadaUm()
+        {
+            var fila = "Teste " + Guid.NewGuid().ToString("N");
+            var pastaFila = Path.Combine(Environment.GetEnvironmentVariable("OBNEVIA_SPOOL_DIR") ?? "/tmp/obnevia-spool", fila);
+            Directory.CreateDirectory(pastaFila);
+            File.WriteAllText(Path.Combine(pastaFila, "7"), "ana\nPC-02\na.pdf\n");
+            File.WriteAllText(Path.Combine(pastaFila, "8"), "rui\nPC-03\nb.pdf\n");
+            var jobs = new ConcurrentQueue<PrintJobPayload>();
+            var monitor = new PrintJobMonitor(fila, new LogTeste<PrintJobMonitor>());
+            monitor.OnJobAdded += (s, p) => jobs.Enqueue(p);
+            try
+            {
+                monitor.Start();
+                await Ambiente.Esperar(() => jobs.Count >= 2, 10);
+            }
+            finally { monitor.Stop(); Directory.Delete(pastaFila, true); }
+            Assert.Equal(new[] { "7 ana a.pdf", "8 rui b.pdf" }, jobs.Select(j => $"{j.JobId} {j.UserName} {j.DocumentName}"));
         }
     }
 }

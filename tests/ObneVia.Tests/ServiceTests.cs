@@ -203,6 +203,16 @@ namespace ObneVia.Tests
             Assert.Equal((ip, modelo), (salva.IpAddress, salva.ModelName));
         }
 
+        [Fact]
+        public async Task S4_ArquivoDeImpressorasIlegivel_NaoESobrescrito()
+        {
+            using var amb = new Ambiente();
+            var arquivo = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "ObneViaApp", "impressoras_salvas.json");
+            File.WriteAllText(arquivo, "[{\"IpAddress\": \"10.77.0.5\",");
+            await VerificarConfiguracoes(new { ip_printer = "10.77.0.20", modelname = "Pantum BM5100ADW" }, "add_new");
+            Assert.Equal("[{\"IpAddress\": \"10.77.0.5\",", File.ReadAllText(arquivo));
+        }
+
         [Theory]
         [InlineData(true)]
         [InlineData(false)]

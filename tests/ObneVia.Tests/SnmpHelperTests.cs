@@ -45,6 +45,12 @@ namespace ObneVia.Tests
 
             Assert.Contains($"{OidSerie} = PHBQB04040", linhas);
             Assert.True(concluido);
+
+            // Sem nada em .5 (nem em v2 nem em v1), o walk segue de 10 em 10 até achar dados em .25
+            linhas.Clear();
+            await SnmpHelper.WalkWithProgressAdvancedAsync(Hp, "public", "1.3.6.1.2.1.5", 4000, Lextm.SharpSnmpLib.VersionCode.V2,
+                linhas.Add, _ => { });
+            Assert.Contains("1.3.6.1.2.1.25.3.5.1.1.1 = 3", linhas);
         }
     }
 }

@@ -163,8 +163,8 @@ public class AutoUpdateClient : IDisposable
             OnDownloadProgress(totalBytesRead, totalBytes, 100);
             OnStatusChanged("Download concluído. Verificando integridade...");
 
-            // Valida hash do arquivo
-            var hashValid = true;
+            // Valida hash do arquivo (sem hash informado, nada foi validado)
+            var hashValid = false;
             if (!string.IsNullOrEmpty(updateInfo.Sha256Hash))
             {
                 hashValid = await ValidateFileHashAsync(filePath, updateInfo.Sha256Hash);
@@ -238,7 +238,9 @@ timeout /t 60 /nobreak > nul
 del /q ""{installerPath}"" > nul 2>&1
 del /q ""%~f0"" > nul 2>&1
 ";
-            await File.WriteAllTextAsync(batchPath, batchContent, System.Text.Encoding.Default);
+            // O cmd lê o .bat na página de código OEM, não em UTF-8 (caminhos com acentos)
+            System.Text.Encoding.RegisterProvider(System.Text.CodePagesEncodingProvider.Instance);
+            await File.WriteAllTextAsync(batchPath, batchContent, System.Text.Encoding.GetEncoding(System.Globalization.CultureInfo.CurrentCulture.TextInfo.OEMCodePage));
 
             OnStatusChanged("Iniciando processo de atualização...");
 
@@ -252,7 +254,7 @@ del /q ""%~f0"" > nul 2>&1
                 WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden
             };
 
-            var process = System.Diagnostics.Process.Start(processInfo);
+            using var process = System.Diagnostics.Process.Start(processInfo);
 
             if (waitForExit && process != null)
             {

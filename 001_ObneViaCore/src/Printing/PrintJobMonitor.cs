@@ -155,6 +155,11 @@ namespace ObneVia.Core.Printing
                             current = (IntPtr)(current.ToInt64() + Marshal.SizeOf(typeof(Win32PrintApi.JOB_INFO_2)));
                         }
                     }
+                    else
+                    {
+                        // A fila mudou entre as duas chamadas (buffer pequeno): sem a lista atual, nenhum job é dado como concluído
+                        return;
+                    }
                 }
             }
             finally

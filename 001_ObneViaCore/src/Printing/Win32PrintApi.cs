@@ -26,8 +26,14 @@ namespace ObneVia.Core.Printing
             public IntPtr pMachineName;
             public IntPtr pUserName;
             public IntPtr pDocument;
+            public IntPtr pNotifyName;
             public IntPtr pDataType;
+            public IntPtr pPrintProcessor;
+            public IntPtr pParameters;
+            public IntPtr pDriverName;
+            public IntPtr pDevMode;
             public IntPtr pStatus;
+            public IntPtr pSecurityDescriptor;
             public uint Status;
             public uint Priority;
             public uint Position;
@@ -38,9 +44,6 @@ namespace ObneVia.Core.Printing
             public SYSTEMTIME Submitted;
             public uint Time;
             public uint PagesPrinted;
-            public IntPtr pParameters;
-            public IntPtr pDevMode;
-            public IntPtr pSecurityDescriptor;
         }
 
         [Flags]
