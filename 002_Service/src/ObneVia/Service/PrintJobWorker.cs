@@ -85,13 +85,16 @@ namespace ObneVia.Service
             _logger.LogInformation("Job #{jobId} INICIADO na impressora {ip}. Consultando contador SNMP...", payload.JobId, printerInfo.IpAddress);
 
             // Ação 1: Consulta o contador ANTES de o job ser completamente processado.
-            var responseStr = await SnmpHelper.GetAsync(printerInfo.IpAddress, OidContadorGeral, 4000);
+            var leituraAntes = SnmpHelper.GetAsync(printerInfo.IpAddress, OidContadorGeral, 4000);
+            // Guarda o estado antes de aguardar a leitura: um job curto que termine durante ela
+            // ainda é encontrado na conclusão, que aguarda a mesma leitura.
+            // The indexer overwrites any earlier state for the same JobId, so a repeated add
+            // event replaces the "before" reading with the newer one.
+            _activeJobs[payload.JobId] = new JobState { Payload = payload, CountBefore = leituraAntes, PrinterInfo = printerInfo };
+            var responseStr = await leituraAntes;
 
             if (long.TryParse(responseStr, out long countBefore))
             {
-                // The indexer overwrites any earlier state for the same JobId, so a repeated add
-                // event replaces the "before" count with the newer reading.
-                _activeJobs[payload.JobId] = new JobState { Payload = payload, CountBefore = countBefore, PrinterInfo = printerInfo };
                 _logger.LogInformation("Contador ANTES do job #{jobId} é: {count}", payload.JobId, countBefore);
             }
             else
@@ -106,9 +109,9 @@ namespace ObneVia.Service
         /// </summary>
         private async void Monitor_OnJobCompleted(object? sender, (uint jobId, PrintJobPayload payload) jobData)
         {
-            // Only jobs whose "before" count was read successfully are in the dictionary; a job
-            // without one is ignored here, so no billing is sent for it.
-            if (_activeJobs.TryRemove(jobData.jobId, out var state))
+            // A job whose "before" count could not be read is removed and ignored here, so no
+            // billing is sent for it.
+            if (_activeJobs.TryRemove(jobData.jobId, out var state) && long.TryParse(await state.CountBefore, out long countBefore))
             {
                 _logger.LogInformation("Job #{jobId} CONCLUÍDO. Aguardando 3 segundos para consultar SNMP...", jobData.jobId);
 
@@ -122,7 +125,7 @@ namespace ObneVia.Service
                 {
                     _logger.LogInformation("Contador DEPOIS do job #{jobId} é: {count}", jobData.jobId, countAfter);
 
-                    long pageCount = countAfter - state.CountBefore;
+                    long pageCount = countAfter - countBefore;
                     // A counter that reset or wrapped between the two reads gives a negative
                     // difference; it is billed as 0 pages instead of a negative amount.
                     if (pageCount < 0) // Trata rollover do contador da impressora
@@ -166,23 +169,24 @@ namespace ObneVia.Service
             }
         }
 
-        public override Task StopAsync(CancellationToken cancellationToken)
+        public override async Task StopAsync(CancellationToken cancellationToken)
         {
             _logger.LogInformation("Parando todos os monitores de impressão.");
-            // Monitors are stopped before the base call, which cancels stoppingToken; handlers
-            // already awaiting SNMP or the API can still finish afterwards.
+            // The base call cancels stoppingToken and waits for ExecuteAsync to end, so no monitor
+            // is added to _monitors while it is being stopped below; handlers already awaiting
+            // SNMP or the API can still finish afterwards.
+            await base.StopAsync(cancellationToken);
             foreach (var monitor in _monitors)
             {
                 monitor.Stop();
             }
-            return base.StopAsync(cancellationToken);
         }
 
         // Classe auxiliar para guardar o estado de um job
         private class JobState
         {
             public required PrintJobPayload Payload { get; set; }
-            public long CountBefore { get; set; }
+            public required Task<string> CountBefore { get; set; }
             public required BilledPrinter PrinterInfo { get; set; }
         }
     }
