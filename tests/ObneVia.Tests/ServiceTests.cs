@@ -164,6 +164,22 @@ namespace ObneVia.Tests
             Assert.Equal(esperados.OrderBy(i => i), PersistenceManager.LoadPrinters().Select(s => s.IpAddress).OrderBy(i => i));
         }
 
+        [Fact]
+        public async Task S3_VarreduraAutomatica_NaoDuplicaImpressoraQueMudouDeIp()
+        {
+            using var amb = new Ambiente(Ambiente.Hp("10.77.0.99"));
+            RegistryConfig.SaveAutoScanEnabled(true);
+            PersistenceManager.SaveNetworkScanConfig(new NetworkScanConfig { UseCustomRanges = true, CustomRanges = { new NetworkRange { StartIP = "10.77.0.1", EndIP = "10.77.0.9" } } });
+            var log = new LogTeste<SnmpWorker>();
+            var worker = new SnmpWorker(log);
+            await worker.StartAsync(CancellationToken.None);
+            try { await Ambiente.Esperar(() => log.Tem("Ciclo de verificação concluído")); }
+            finally { await worker.StopAsync(CancellationToken.None); }
+
+            var salva = Assert.Single(PersistenceManager.LoadPrinters());
+            Assert.Equal(("10.77.0.5", "PHBQB04040"), (salva.IpAddress, salva.SerialNumber));
+        }
+
         private static Task VerificarConfiguracoes(object dados, string tipo)
         {
             Directory.CreateDirectory(Path.Combine(Ambiente.Api, "atualizacoes"));

@@ -36,6 +36,8 @@ namespace ObneVia.Service
         };
         
         private readonly SemaphoreSlim _ipScanSemaphore = new SemaphoreSlim(20); // Limitar a 20 tarefas concorrentes
+        // Uma tarefa por vez carrega, altera e salva a lista de impressoras
+        private readonly SemaphoreSlim _printersSaveSemaphore = new SemaphoreSlim(1, 1);
         
         private static readonly TimeSpan SnmpTimeout = TimeSpan.FromSeconds(5);
         private static readonly TimeSpan HttpTimeout = TimeSpan.FromSeconds(5);
@@ -45,8 +47,9 @@ namespace ObneVia.Service
         private Dictionary<string, (string serialOid, HttpDataConfig httpConfig)> _printerSerialConfigs 
             = new Dictionary<string, (string, HttpDataConfig)>();
             
-        // Cache de mapeamento para número de série -> IP (para uso rápido)
-        private Dictionary<string, string> _sessionSerialNumberToIpMap = new Dictionary<string, string>();
+        // Cache de mapeamento para número de série -> IP (para uso rápido); concorrente porque as
+        // impressoras são processadas em tarefas paralelas
+        private ConcurrentDictionary<string, string> _sessionSerialNumberToIpMap = new ConcurrentDictionary<string, string>();
 
         public SnmpWorker(ILogger<SnmpWorker> logger)
         {
@@ -266,7 +269,9 @@ namespace ObneVia.Service
                 var checkTasks = allActiveIPs.Select(ip => CheckIfPrinterAndCreate(ip, allModels, cancellationToken)).ToList();
                 var printerResults = await Task.WhenAll(checkTasks);
 
-                foreach (var newPrinter in printerResults.Where(p => p != null))
+                // Uma impressora já monitorada que mudou de endereço (mesmo número de série) não é
+                // nova: o ciclo a realoca pelo número de série.
+                foreach (var newPrinter in printerResults.Where(p => p != null && !_sessionSerialNumberToIpMap.ContainsKey(p.SerialNumber)))
                 {
                     newPrinters.Add(newPrinter!);
                 }
@@ -279,8 +284,7 @@ namespace ObneVia.Service
                     // The list is reloaded here instead of using the list passed in, so the save
                     // is built on the current stored list.
                     var currentPrinters = PersistenceManager.LoadPrinters();
-                    // New printers are appended without checking for an existing serial number. A
-                    // printer that moved to an unmonitored address can be added a second time.
+                    // Printers whose serial number is already monitored were left out above.
                     currentPrinters.AddRange(newPrinters);
                     PersistenceManager.SavePrinters(currentPrinters);
 
@@ -925,6 +929,7 @@ namespace ObneVia.Service
                 // Salva as mudanças no banco de dados imediatamente
                 if (printerUpdated || ipChanged)
                 {
+                    await _printersSaveSemaphore.WaitAsync();
                     try
                     {
                         var allPrinters = PersistenceManager.LoadPrinters();
@@ -954,6 +959,7 @@ namespace ObneVia.Service
                     {
                         _logger.LogError(ex, "Erro ao atualizar impressora no banco de dados");
                     }
+                    finally { _printersSaveSemaphore.Release(); }
                 }
             }
 
@@ -1165,16 +1171,16 @@ namespace ObneVia.Service
             // Atualiza o IP da impressora no arquivo local se foi alterado
             if (ipChanged)
             {
+                await _printersSaveSemaphore.WaitAsync();
                 try
                 {
                     _logger.LogInformation("Atualizando IP da impressora no banco de dados: {oldIp} -> {newIp}", 
                         printer.IpAddress, currentIp);
                     
                     var currentPrinters = PersistenceManager.LoadPrinters();
-                    // This lookup uses the old IP. If the earlier serial update already changed
-                    // the stored IP, nothing is found, and neither this save nor NotifyIpChange
-                    // runs.
-                    var printerToUpdate = currentPrinters.FirstOrDefault(p => p.IpAddress == printer.IpAddress);
+                    // This lookup uses the old IP, or the new one when the earlier serial update
+                    // already changed the stored IP, so NotifyIpChange still runs.
+                    var printerToUpdate = currentPrinters.FirstOrDefault(p => p.IpAddress == printer.IpAddress) ?? currentPrinters.FirstOrDefault(p => p.IpAddress == currentIp);
                     
                     if (printerToUpdate != null)
                     {
@@ -1197,6 +1203,7 @@ namespace ObneVia.Service
                 {
                     _logger.LogError(ex, "Erro ao atualizar IP da impressora no banco de dados");
                 }
+                finally { _printersSaveSemaphore.Release(); }
             }
             
             // Envia os dados coletados
