@@ -269,10 +269,15 @@ namespace ObneVia.Service
                 var checkTasks = allActiveIPs.Select(ip => CheckIfPrinterAndCreate(ip, allModels, cancellationToken)).ToList();
                 var printerResults = await Task.WhenAll(checkTasks);
 
-                // Uma impressora já monitorada que mudou de endereço (mesmo número de série) não é
-                // nova: o ciclo a realoca pelo número de série.
-                foreach (var newPrinter in printerResults.Where(p => p != null && !_sessionSerialNumberToIpMap.ContainsKey(p.SerialNumber)))
+                foreach (var newPrinter in printerResults.Where(p => p != null))
                 {
+                    // Uma impressora já monitorada que mudou de endereço (mesmo número de série) não é
+                    // nova: o mapeamento guarda o endereço novo e o ciclo a realoca pelo número de série.
+                    if (_sessionSerialNumberToIpMap.ContainsKey(newPrinter!.SerialNumber))
+                    {
+                        _sessionSerialNumberToIpMap[newPrinter.SerialNumber] = newPrinter.IpAddress;
+                        continue;
+                    }
                     newPrinters.Add(newPrinter!);
                 }
 
