@@ -952,7 +952,7 @@ namespace ObneVia
             var printers = PersistenceManager.LoadPrinters();
             var printerToUpdate = printers.FirstOrDefault(p => p.IpAddress == _currentPrinter.IpAddress);
             // Saved to disk only when the printer is already stored. Stored overrides are merged
-            // key by key, so a field blanked here is not removed from the stored copy.
+            // key by key, and a field blanked here is removed from the stored copy too.
             if (printerToUpdate != null)
             {
                 if (printerToUpdate.OidOverrides == null)
@@ -962,6 +962,12 @@ namespace ObneVia
                 foreach (var oidOverride in _currentPrinter.OidOverrides)
                 {
                     printerToUpdate.OidOverrides[oidOverride.Key] = oidOverride.Value;
+                }
+
+                // Remove da cópia salva os overrides que saíram da memória (células deixadas em branco)
+                foreach (var fieldName in printerToUpdate.OidOverrides.Keys.Except(_currentPrinter.OidOverrides.Keys).ToList())
+                {
+                    printerToUpdate.OidOverrides.Remove(fieldName);
                 }
 
                 PersistenceManager.SavePrinters(printers);

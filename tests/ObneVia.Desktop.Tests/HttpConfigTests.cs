@@ -1,6 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
 using ObneVia;
 using ObneVia.Core;
 using Xunit;
@@ -77,5 +81,48 @@ public class HttpConfigTests : IDisposable
         Assert.Empty(open.HttpDataConfigs);
         Assert.Empty(PersistenceManager.LoadPrinters()[0].HttpDataConfigs);
         Assert.False(HttpDataManager.RemoveHttpConfig(open, "ContadorPaginasGeral"));
+    }
+
+    [Fact]
+    public void SaveOids_BlankCellRemovesOverrideFromSavedPrinter()
+    {
+        // Os formulários do Mono precisam de um servidor X: sem DISPLAY, sobe um Xvfb só para este teste
+        Process xvfb = null;
+        if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("DISPLAY")))
+        {
+            xvfb = Process.Start(new ProcessStartInfo("Xvfb", "-displayfd 1 -screen 0 800x600x24 -nolisten tcp") { RedirectStandardOutput = true, UseShellExecute = false });
+            Environment.SetEnvironmentVariable("DISPLAY", ":" + xvfb.StandardOutput.ReadLine());
+        }
+        var printer = new MonitoredPrinter { IpAddress = "10.77.0.99", ModelName = "Modelo" };
+        printer.OidOverrides["NumeroSerie"] = "1.2.3";
+        printer.OidOverrides["ContadorPaginasGeral"] = "1.2.4";
+        PersistenceManager.SavePrinters(new List<MonitoredPrinter> { printer });
+        var model = new PrinterModel { NomeModelo = "Modelo", Oids = new Dictionary<string, string>() };
+        const BindingFlags privado = BindingFlags.Instance | BindingFlags.NonPublic;
+
+        try
+        {
+            using (var form = new FormDetalhesImpressora(printer, new List<PrinterModel> { model }))
+            using (var timer = new Timer { Interval = 100 })
+            {
+                typeof(FormDetalhesImpressora).GetField("_printerModel", privado).SetValue(form, model);
+                var grid = (DataGridView)typeof(FormDetalhesImpressora).GetField("dgvOids", privado).GetValue(form);
+                grid.Rows.Add("NumeroSerie", "");
+                grid.Rows.Add("ContadorPaginasGeral", "1.2.4");
+                // Fecha a mensagem de sucesso
+                timer.Tick += (s, e) => Application.OpenForms.Cast<Form>().Where(f => f != form).ToList().ForEach(f => f.Close());
+                timer.Start();
+
+                typeof(FormDetalhesImpressora).GetMethod("btnSalvarOids_Click", privado).Invoke(form, new object[] { null, EventArgs.Empty });
+            }
+        }
+        finally
+        {
+            xvfb?.Kill();
+            xvfb?.WaitForExit();
+        }
+
+        Assert.Equal(new[] { "ContadorPaginasGeral" }, printer.OidOverrides.Keys);
+        Assert.Equal(new[] { "ContadorPaginasGeral" }, PersistenceManager.LoadPrinters()[0].OidOverrides.Keys);
     }
 }
