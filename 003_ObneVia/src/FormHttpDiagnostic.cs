@@ -51,9 +51,14 @@ namespace ObneVia
                 
                 // Setting SelectedIndex raises cmbPrinters_SelectedIndexChanged, which fills the
                 // detail tab. With zero printers no event fires, so the previous _selectedPrinter
-                // and its details stay on screen.
+                // is dropped here and the detail tab shows that none is selected.
                 if (cmbPrinters.Items.Count > 0)
                     cmbPrinters.SelectedIndex = 0;
+                else
+                {
+                    _selectedPrinter = null;
+                    UpdatePrinterDetail();
+                }
                 
                 UpdateDiagnosticSummary();
             }
@@ -401,6 +406,7 @@ namespace ObneVia
             this.ClientSize = new Size(700, 500);
             this.Controls.Add(this.tabControl);
             this.Controls.Add(this.btnClose);
+            this.btnClose.BringToFront(); // Acima do TabControl que preenche o formulário
             this.FormBorderStyle = FormBorderStyle.FixedDialog;
             this.MaximizeBox = false;
             this.StartPosition = FormStartPosition.CenterParent;
