@@ -36,6 +36,8 @@ namespace ObneVia
         /// newest load sees its own token.
         /// </summary>
         private CancellationTokenSource _loadCancellationTokenSource;
+        // O walk em andamento, cancelado também ao fechar a janela
+        private CancellationTokenSource _walkCancellationTokenSource;
 
         private Button btnViewPantumLogs;
         private Button btnHttpDiagnostic;
@@ -132,9 +134,10 @@ namespace ObneVia
         protected override void OnFormClosing(FormClosingEventArgs e)
         {
             base.OnFormClosing(e);
-            // Lets the heal and detection loops stop between SNMP requests once the window is
-            // closing.
+            // Lets the heal and detection loops and the SNMP walk stop between SNMP requests once
+            // the window is closing.
             _loadCancellationTokenSource?.Cancel(); // Cancel any ongoing load operations
+            _walkCancellationTokenSource?.Cancel();
         }
 
         // Extrai a marca a partir do nome do modelo
@@ -155,7 +158,7 @@ namespace ObneVia
         /// Timeout. It tries the same field's OID from other catalogue models and keeps the first
         /// one that answers. Any exception is swallowed, and the status is always reset at the end.
         /// </summary>
-        private async Task TryToHealMissingDataAsync()
+        private async Task TryToHealMissingDataAsync(CancellationToken token)
         {
             SetStatus("Verificando dados críticos...", true);
             try
@@ -168,7 +171,7 @@ namespace ObneVia
                 {
                     // Checked before each field and each candidate, so closing the window or
                     // reloading stops the remaining SNMP requests.
-                    if (_loadCancellationTokenSource.Token.IsCancellationRequested)
+                    if (token.IsCancellationRequested)
                         return; // Stop if exiting
 
                     var fieldName = row.Cells[0].Value?.ToString();
@@ -191,7 +194,7 @@ namespace ObneVia
                         // Tenta os OIDs alternativos
                         foreach (var candidate in oidCandidates)
                         {
-                            if (_loadCancellationTokenSource.Token.IsCancellationRequested)
+                            if (token.IsCancellationRequested)
                                 return;
 
                             var testValue = await SnmpHelper.GetAsync(_currentPrinter.IpAddress, candidate.Oid, 2000); // Timeout curto para teste
@@ -249,6 +252,8 @@ namespace ObneVia
         private async Task AutoDetectAndLoadDataOptimized()
         {
             SetStatus("Detectando marca e modelo...", true);
+            // O token desta carga: uma recarga troca o campo por uma fonte nova, não cancelada
+            var token = _loadCancellationTokenSource.Token;
 
             try
             {
@@ -256,7 +261,7 @@ namespace ObneVia
                 var brandOid = "1.3.6.1.2.1.25.3.2.1.3.1"; // OID para descrição do dispositivo
                 var brandInfo = await SnmpHelper.GetAsync(_currentPrinter.IpAddress, brandOid, 3000);
 
-                if (_loadCancellationTokenSource.Token.IsCancellationRequested) return;
+                if (token.IsCancellationRequested) return;
 
                 // A reply is taken as a brand only when it is non-empty and is not N/A and does
                 // not contain Erro or Timeout. The brand is its first word.
@@ -270,7 +275,7 @@ namespace ObneVia
                 }
 
                 // 2. Tenta detectar o modelo específico
-                if (_loadCancellationTokenSource.Token.IsCancellationRequested) return;
+                if (token.IsCancellationRequested) return;
 
                 var detectedModels = await PrinterModelDetector.DetectModelAsync(_currentPrinter.IpAddress, _allModels);
                 if (detectedModels.Any())
@@ -289,6 +294,7 @@ namespace ObneVia
 
                     SetStatus($"Modelo detectado: {bestMatch.NomeModelo}...", true);
                     await LoadAndDisplayDataOptimized();
+                    return; // A carga deixa no status o seu próprio resultado (Pronto. ou o erro)
                 }
                 else
                 {
@@ -330,6 +336,7 @@ namespace ObneVia
             catch (Exception ex)
             {
                 SetStatus($"Erro: {ex.Message}", false);
+                return; // O erro fica no status
             }
             SetStatus("Pronto.", false);
         }
@@ -340,6 +347,8 @@ namespace ObneVia
         /// </summary>
         private async Task LoadAndDisplayDataOptimized()
         {
+            // O token desta carga: uma recarga troca o campo por uma fonte nova, não cancelada
+            var token = _loadCancellationTokenSource.Token;
             try
             {
                 SetStatus("Carregando modelo...", true);
@@ -361,11 +370,12 @@ namespace ObneVia
                 await LoadSnmpDataOptimized();
 
                 // Após carregar SNMP, tenta curar os dados que faltaram em segundo plano
-                await TryToHealMissingDataAsync();
+                await TryToHealMissingDataAsync(token);
             }
             catch (Exception ex)
             {
                 SetStatus($"Erro: {ex.Message}", false);
+                return; // O erro fica no status
             }
 
             SetStatus("Pronto.", false);
@@ -453,7 +463,7 @@ namespace ObneVia
                     }
                 }
 
-                // The grid's menu is rebuilt on every load.
+                // The grid's menu is built on the first load; later loads keep it.
                 AddContextMenuToDataGridView(); // Adiciona o menu de contexto
             }
             catch (Exception ex)
@@ -468,6 +478,10 @@ namespace ObneVia
         /// </summary>
         private void AddContextMenuToDataGridView()
         {
+            // Cria o menu apenas se não existir (o evento CellMouseUp não se acumula a cada carga)
+            if (dgvDetalhes.ContextMenuStrip != null)
+                return;
+
             var contextMenu = new ContextMenuStrip();
 
             // Menu item para configurar extração HTTP
@@ -991,7 +1005,7 @@ namespace ObneVia
             int timeoutTotal = 240000; // Tempo máximo total de 4 minutos (240s)
 
             // Novo CancellationTokenSource para esta operação
-            var walkCancellationTokenSource = new CancellationTokenSource();
+            var walkCancellationTokenSource = _walkCancellationTokenSource = new CancellationTokenSource();
 
             // Adiciona um botão para cancelar o walk
             var btnCancelWalk = new Button
@@ -1052,6 +1066,7 @@ namespace ObneVia
                         (line) =>
                         {
                             // Adiciona à lista de resultados completos
+                            if (!IsHandleCreated) return; // Janela fechada: o walk foi cancelado no fechamento
                             this.Invoke((MethodInvoker)delegate
                             {
                                 try
@@ -1068,6 +1083,7 @@ namespace ObneVia
                         // Callback para processar erros
                         (error) =>
                         {
+                            if (!IsHandleCreated) return; // Janela fechada: o walk foi cancelado no fechamento
                             this.Invoke((MethodInvoker)delegate
                             {
                                 try
@@ -1088,6 +1104,7 @@ namespace ObneVia
                         // Callback para status
                         (count, message) =>
                         {
+                            if (!IsHandleCreated) return; // Janela fechada: o walk foi cancelado no fechamento
                             this.Invoke((MethodInvoker)delegate
                             {
                                 try
@@ -1110,6 +1127,7 @@ namespace ObneVia
                         // Callback após conclusão
                         () =>
                         {
+                            if (!IsHandleCreated) return; // Janela fechada: o walk foi cancelado no fechamento
                             this.Invoke((MethodInvoker)delegate
                             {
                                 try
