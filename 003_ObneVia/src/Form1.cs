@@ -477,7 +477,7 @@ namespace ObneVia
             }
         }
 
-        private async Task<string> CheckPrinterStatusAsync(string ipAddress, CancellationToken cancellationToken)
+        public static async Task<string> CheckPrinterStatusAsync(string ipAddress, CancellationToken cancellationToken)
         {
             try
             {
@@ -488,9 +488,10 @@ namespace ObneVia
                 if (cancellationToken.IsCancellationRequested)
                     return "Cancelado";
 
-                // Any answer except the exact "Timeout" counts as OK, including error strings. The
-                // second OID gives the device one more chance with a shorter 1500 ms timeout.
-                if (result != "Timeout")
+                // "Timeout" (no answer) and "Erro" (the request failed, e.g. no route to the IP)
+                // count as no answer; any other result, "N/A" included, is the device answering.
+                // The second OID gives the device one more chance with a shorter 1500 ms timeout.
+                if (result != "Timeout" && result != "Erro")
                     return "OK";
 
                 // Tenta segundo OID como fallback
@@ -499,7 +500,7 @@ namespace ObneVia
                 if (cancellationToken.IsCancellationRequested)
                     return "Cancelado";
 
-                if (result != "Timeout")
+                if (result != "Timeout" && result != "Erro")
                     return "OK";
 
                 return "Falha";
