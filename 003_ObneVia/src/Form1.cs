@@ -21,6 +21,8 @@ namespace ObneVia
         private List<string> _scannedPrinters = new List<string>();
         private List<PrinterInfo> _preScannedPrinterInfo = new List<PrinterInfo>();
         private bool _backgroundScanCompleted = false;
+        private readonly CancellationTokenSource _backgroundScanCancellationTokenSource = new CancellationTokenSource();
+        private Font _boldStatusFont; // uma só fonte em negrito para todas as células "OK"
 
         public Form1()
         {
@@ -104,12 +106,11 @@ namespace ObneVia
 
                         int startIP = 1;
                         int endIP = 30;
-                        var cts = new CancellationTokenSource();
+                        var cts = _backgroundScanCancellationTokenSource;
 
                         // Only addresses prefix.1 through prefix.30 are probed, so printers above
                         // .30 on the subnet are never found by the background scan. This token
-                        // source is never cancelled, so the scan always runs to completion, even
-                        // after the form closes.
+                        // source is cancelled when the form closes (OnFormClosing).
                         var results = await ScanNetworkForPrinters(ipPrefix, startIP, endIP, cts.Token);
 
                         // Armazenar resultados para uso posterior
@@ -117,13 +118,17 @@ namespace ObneVia
                         _preScannedPrinterInfo = results;
                         _backgroundScanCompleted = true;
 
+                        // Formulário fechado: não há mais onde mostrar o status
+                        if (cts.IsCancellationRequested)
+                            return;
+
                         // Atualizar status na UI quando concluído
                         this.BeginInvoke(new Action(() =>
                         {
                             lblStatus.Text = $"Varredura em segundo plano concluída. Encontradas {results.Count} impressoras.";
                         }));
                     }
-                    catch (Exception)
+                    catch (Exception) when (!_backgroundScanCancellationTokenSource.IsCancellationRequested)
                     {
                         this.BeginInvoke(new Action(() =>
                         {
@@ -316,9 +321,10 @@ namespace ObneVia
         protected override void OnFormClosing(FormClosingEventArgs e)
         {
             base.OnFormClosing(e);
-            // Only the status-check source is cancelled. The background scan keeps running and
-            // later calls BeginInvoke on this form.
+            // The status checks and the background scan are cancelled, so neither calls
+            // BeginInvoke on this form after it closes.
             _refreshCancellationTokenSource?.Cancel();
+            _backgroundScanCancellationTokenSource.Cancel();
         }
 
         private void SetupPrinterGridColumns()
@@ -440,7 +446,7 @@ namespace ObneVia
                                             // Green is paired with bold. Rows that change from OK
                                             // to failure keep whatever font the cell already has,
                                             // because only the color is reset.
-                                            cell.Style.Font = new Font(dgvPrinters.Font, FontStyle.Bold);
+                                            cell.Style.Font = _boldStatusFont ??= new Font(dgvPrinters.Font, FontStyle.Bold);
                                         }
                                         else
                                         {
