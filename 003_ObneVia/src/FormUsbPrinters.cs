@@ -192,6 +192,9 @@ namespace ObneVia
 
             _selectedPrinter = null;
             _isEditing = false;
+            // Tira a seleção da grade (SelectionChanged atualiza os botões), para que um clique na
+            // mesma linha volte a editar o registro
+            dgvUsbPrinters.ClearSelection();
         }
 
         /// <summary>
@@ -206,11 +209,16 @@ namespace ObneVia
             _isEditing = true;
 
             int index = cmbInstalledPrinters.Items.IndexOf(printer.Name);
-            // If the saved name is no longer among the installed printers, the combo keeps its
-            // current item. Update would then save that item's name onto this record.
+            // If the saved name is no longer among the installed printers, the combo is left
+            // with no item, so Update asks for an installed printer instead of saving another
+            // printer's name onto this record.
             if (index >= 0)
             {
                 cmbInstalledPrinters.SelectedIndex = index;
+            }
+            else
+            {
+                cmbInstalledPrinters.SelectedIndex = -1;
             }
 
             txtSerialNumber.Text = printer.SerialNumber;
@@ -223,7 +231,8 @@ namespace ObneVia
         /// </summary>
         private bool ValidateForm()
         {
-            // With a DropDownList combo, -1 only happens when no printers are installed.
+            // With a DropDownList combo, -1 only happens when no printers are installed or when
+            // the record being edited names a printer that is no longer installed.
             if (cmbInstalledPrinters.SelectedIndex < 0)
             {
                 MessageBox.Show("Selecione uma impressora instalada.", "Validação", MessageBoxButtons.OK, MessageBoxIcon.Warning);
@@ -521,8 +530,12 @@ namespace ObneVia
                     };
                 });
 
-                // Atualiza UI com os resultados
-                UpdateUIWithPrinterInfo(printerName);
+                // Atualiza UI com os resultados, a menos que um registro salvo tenha sido
+                // selecionado para edição durante a detecção
+                if (!_isEditing)
+                {
+                    UpdateUIWithPrinterInfo(printerName);
+                }
             }
             catch (Exception ex)
             {
