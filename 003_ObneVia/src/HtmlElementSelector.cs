@@ -47,9 +47,9 @@ namespace ObneVia
                 // Carregar o HTML completo
                 string htmlContent = _htmlTextBox.Text;
 
-                // The document is parsed only once. Later calls reuse the parsed tree and do not
-                // look at the current box text again.
-                if (_htmlDoc == null && !string.IsNullOrEmpty(htmlContent))
+                // The document is parsed again whenever the box text differs from the text last
+                // parsed, so the paths always refer to the current content.
+                if ((_htmlDoc == null || _htmlDoc.ParsedText != htmlContent) && !string.IsNullOrEmpty(htmlContent))
                 {
                     _htmlDoc = new HtmlAgilityPack.HtmlDocument();
                     _htmlDoc.LoadHtml(htmlContent);
@@ -207,8 +207,8 @@ namespace ObneVia
 
             try
             {
-                // Carregue o documento se ainda não estiver carregado
-                if (_htmlDoc == null)
+                // Carregue o documento se ainda não estiver carregado ou se o texto mudou
+                if (_htmlDoc == null || _htmlDoc.ParsedText != _htmlTextBox.Text)
                 {
                     _htmlDoc = new HtmlAgilityPack.HtmlDocument();
                     _htmlDoc.LoadHtml(_htmlTextBox.Text);
