@@ -249,6 +249,8 @@ namespace ObneVia
             // instance.
             autoRefreshTimer.Interval = 5000; // 5 segundos
             autoRefreshTimer.Tick += new EventHandler(AutoRefreshTimer_Tick);
+            // O timer não pertence a nenhum container: é parado e liberado junto com o formulário
+            this.Disposed += (s, args) => autoRefreshTimer.Dispose();
 
             // Compartilhar o mesmo diretório de logs que é usado pelo serviço
             logDirectory = Path.Combine(
