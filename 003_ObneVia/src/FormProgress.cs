@@ -255,7 +255,7 @@ namespace ObneVia
             {
                 try
                 {
-                    var sc = new System.ServiceProcess.ServiceController(serviceName);
+                    using var sc = new System.ServiceProcess.ServiceController(serviceName);
                     sc.Refresh(); // Atualizar para garantir que obtenha o status mais recente
                     var status = sc.Status.ToString();
                     return status;
