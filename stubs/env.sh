@@ -145,10 +145,13 @@ case "$cmd" in
         up
         rc=0
         ip netns exec "$NS" dotnet test tests/ObneVia.Tests --no-build || rc=$?
-        # Testes do aplicativo desktop: no Mono, com o xunit.console do pacote xunit.runner.console.
+        # Testes do aplicativo desktop: no Mono, com o xunit.console do pacote xunit.runner.console,
+        # na tela :99 do Xvfb (os formulários precisam dela).
         dotnet build tests/ObneVia.Desktop.Tests
         pacotes="$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')"
-        FONTCONFIG_FILE="$ROOT/stubs/fonts.conf" ip netns exec "$NS" mono "$pacotes/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" \
+        iniciar xvfb Xvfb :99 -screen 0 1280x900x24 -nolisten tcp
+        for _ in $(seq 50); do [ -S /tmp/.X11-unix/X99 ] && break; sleep 0.1; done
+        DISPLAY=:99 FONTCONFIG_FILE="$ROOT/stubs/fonts.conf" ip netns exec "$NS" mono "$pacotes/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" \
             tests/ObneVia.Desktop.Tests/bin/Debug/net48/ObneVia.Desktop.Tests.dll || rc=$?
         exit $rc
         ;;

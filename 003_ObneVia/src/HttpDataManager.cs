@@ -90,7 +90,7 @@ namespace ObneVia
                         return;
                     }
                     rtbHtml.Text = page.Content;
-                    // O seletor guarda o documento lido, então cada página nova recebe um seletor novo
+                    // Cada página nova recebe um seletor novo
                     selector = new HtmlElementSelector(rtbHtml);
                     lblResultado.Text = $"Página carregada ({page.Content.Length} caracteres).";
                 };

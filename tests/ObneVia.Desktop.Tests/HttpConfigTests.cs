@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -86,13 +85,6 @@ public class HttpConfigTests : IDisposable
     [Fact]
     public void SaveOids_BlankCellRemovesOverrideFromSavedPrinter()
     {
-        // Os formulários do Mono precisam de um servidor X: sem DISPLAY, sobe um Xvfb só para este teste
-        Process xvfb = null;
-        if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("DISPLAY")))
-        {
-            xvfb = Process.Start(new ProcessStartInfo("Xvfb", "-displayfd 1 -screen 0 800x600x24 -nolisten tcp") { RedirectStandardOutput = true, UseShellExecute = false });
-            Environment.SetEnvironmentVariable("DISPLAY", ":" + xvfb.StandardOutput.ReadLine());
-        }
         var printer = new MonitoredPrinter { IpAddress = "10.77.0.99", ModelName = "Modelo" };
         printer.OidOverrides["NumeroSerie"] = "1.2.3";
         printer.OidOverrides["ContadorPaginasGeral"] = "1.2.4";
@@ -100,26 +92,19 @@ public class HttpConfigTests : IDisposable
         var model = new PrinterModel { NomeModelo = "Modelo", Oids = new Dictionary<string, string>() };
         const BindingFlags privado = BindingFlags.Instance | BindingFlags.NonPublic;
 
-        try
+        // Formulários do Mono: o stubs/env.sh test dá a tela do Xvfb (DISPLAY)
+        using (var form = new FormDetalhesImpressora(printer, new List<PrinterModel> { model }))
+        using (var timer = new Timer { Interval = 100 })
         {
-            using (var form = new FormDetalhesImpressora(printer, new List<PrinterModel> { model }))
-            using (var timer = new Timer { Interval = 100 })
-            {
-                typeof(FormDetalhesImpressora).GetField("_printerModel", privado).SetValue(form, model);
-                var grid = (DataGridView)typeof(FormDetalhesImpressora).GetField("dgvOids", privado).GetValue(form);
-                grid.Rows.Add("NumeroSerie", "");
-                grid.Rows.Add("ContadorPaginasGeral", "1.2.4");
-                // Fecha a mensagem de sucesso
-                timer.Tick += (s, e) => Application.OpenForms.Cast<Form>().Where(f => f != form).ToList().ForEach(f => f.Close());
-                timer.Start();
+            typeof(FormDetalhesImpressora).GetField("_printerModel", privado).SetValue(form, model);
+            var grid = (DataGridView)typeof(FormDetalhesImpressora).GetField("dgvOids", privado).GetValue(form);
+            grid.Rows.Add("NumeroSerie", "");
+            grid.Rows.Add("ContadorPaginasGeral", "1.2.4");
+            // Fecha a mensagem de sucesso
+            timer.Tick += (s, e) => Application.OpenForms.Cast<Form>().Where(f => f != form).ToList().ForEach(f => f.Close());
+            timer.Start();
 
-                typeof(FormDetalhesImpressora).GetMethod("btnSalvarOids_Click", privado).Invoke(form, new object[] { null, EventArgs.Empty });
-            }
-        }
-        finally
-        {
-            xvfb?.Kill();
-            xvfb?.WaitForExit();
+            typeof(FormDetalhesImpressora).GetMethod("btnSalvarOids_Click", privado).Invoke(form, new object[] { null, EventArgs.Empty });
         }
 
         Assert.Equal(new[] { "ContadorPaginasGeral" }, printer.OidOverrides.Keys);

@@ -37,8 +37,8 @@ public class SearchPrinterTests
     public async Task PrinterStatus_OkOnlyWhenThePrinterAnswers()
     {
         Assert.Equal("OK", await Form1.CheckPrinterStatusAsync("10.77.0.5", CancellationToken.None));
-        // Sem rota até o endereço: o SNMP devolve "Erro", que não é resposta da impressora
-        Assert.Equal("Falha", await Form1.CheckPrinterStatusAsync("192.0.2.1", CancellationToken.None));
+        // Endereço digitado errado: o SNMP devolve "Erro", que não é resposta da impressora
+        Assert.Equal("Falha", await Form1.CheckPrinterStatusAsync("10.77.0.300", CancellationToken.None));
     }
 
     [Fact]
