@@ -16,13 +16,29 @@ namespace ObneVia.Tests
         private const string LinhaContador = "1.3.6.1.2.1.43.10.2.1.4.1.1 counter ";
 
         [Theory]
-        [InlineData(7, 7)]
-        [InlineData(-3, 0)] // contador que diminuiu é cobrado como 0
-        public async Task JobNaFila_EnviaPaginasDoContador(int variacao, int paginasEsperadas)
+        [InlineData(7, 7, false)]
+        [InlineData(-3, 0, false)] // contador que diminuiu é cobrado como 0
+        [InlineData(0, 0, true)] // job curto: termina enquanto a leitura "antes" ainda não voltou
+        public async Task JobNaFila_EnviaPaginasDoContador(int variacao, int paginasEsperadas, bool curto)
         {
             var fila = "Teste " + Guid.NewGuid().ToString("N");
             var pastaFila = Path.Combine(Environment.GetEnvironmentVariable("OBNEVIA_SPOOL_DIR") ?? "/tmp/obnevia-spool", fila);
             using var amb = new Ambiente();
+            // Job curto: um agente no loopback repassa cada pedido à HP depois de 2 s
+            using var agente = curto ? new UdpClient(new IPEndPoint(IPAddress.Parse("127.0.0.2"), 161)) : null;
+            if (curto)
+                _ = Task.Run(async () =>
+                {
+                    while (true)
+                    {
+                        var pedido = await agente.ReceiveAsync();
+                        await Task.Delay(2000);
+                        using var hp = new UdpClient();
+                        await hp.SendAsync(pedido.Buffer, pedido.Buffer.Length, new IPEndPoint(IPAddress.Parse("10.77.0.5"), 161));
+                        var resposta = await hp.ReceiveAsync();
+                        await agente.SendAsync(resposta.Buffer, resposta.Buffer.Length, pedido.RemoteEndPoint);
+                    }
+                });
             var estadoAntes = File.ReadAllText(Estado);
             var livre = new TcpListener(IPAddress.Loopback, 0);
             livre.Start();
@@ -41,12 +57,12 @@ namespace ObneVia.Tests
                     IsEnabled = true,
                     ApiUrl = $"http://127.0.0.1:{porta}/bilhetagem",
                     ClientIdentifier = "cliente-teste",
-                    PrintersToBill = { new BilledPrinter { QueueName = fila, IpAddress = "10.77.0.5", SerialNumber = "PHBQB04040" } }
+                    PrintersToBill = { new BilledPrinter { QueueName = fila, IpAddress = curto ? "127.0.0.2" : "10.77.0.5", SerialNumber = "PHBQB04040" } }
                 });
                 File.WriteAllText(Path.Combine(pastaFila, "tmp"), "maria\nPC-01\nrelatorio.pdf\n");
                 File.Move(Path.Combine(pastaFila, "tmp"), Path.Combine(pastaFila, "42"));
                 await worker.StartAsync(CancellationToken.None);
-                await Ambiente.Esperar(() => log.Tem("Contador ANTES"), 30);
+                await Ambiente.Esperar(() => log.Tem(curto ? "INICIADO" : "Contador ANTES"), 30);
 
                 var linha = estadoAntes.Split('\n').First(s => s.StartsWith(LinhaContador));
                 var contador = long.Parse(linha.Substring(LinhaContador.Length));
@@ -93,64 +109,6 @@ namespace ObneVia.Tests
             }
             finally { monitor.Stop(); Directory.Delete(pastaFila, true); }
             Assert.Equal(new[] { "7 ana a.pdf", "8 rui b.pdf" }, jobs.Select(j => $"{j.JobId} {j.UserName} {j.DocumentName}"));
-        }
-
-        // Job curto: termina enquanto a leitura "antes" ainda não voltou (um agente no loopback repassa à HP depois de 2 s).
-        [Fact]
-        public async Task JobCurto_TerminaDuranteLeituraAntes_AindaEnvia()
-        {
-            var fila = "Teste " + Guid.NewGuid().ToString("N");
-            var pastaFila = Path.Combine(Environment.GetEnvironmentVariable("OBNEVIA_SPOOL_DIR") ?? "/tmp/obnevia-spool", fila);
-            using var amb = new Ambiente();
-            using var agente = new UdpClient(new IPEndPoint(IPAddress.Parse("127.0.0.2"), 161));
-            _ = Task.Run(async () =>
-            {
-                while (true)
-                {
-                    var pedido = await agente.ReceiveAsync();
-                    await Task.Delay(2000);
-                    using var hp = new UdpClient();
-                    await hp.SendAsync(pedido.Buffer, pedido.Buffer.Length, new IPEndPoint(IPAddress.Parse("10.77.0.5"), 161));
-                    var resposta = await hp.ReceiveAsync();
-                    await agente.SendAsync(resposta.Buffer, resposta.Buffer.Length, pedido.RemoteEndPoint);
-                }
-            });
-            var livre = new TcpListener(IPAddress.Loopback, 0);
-            livre.Start();
-            var porta = ((IPEndPoint)livre.LocalEndpoint).Port;
-            livre.Stop();
-            using var api = new HttpListener();
-            var log = new LogTeste<PrintJobWorker>();
-            var worker = new PrintJobWorker(log);
-            Directory.CreateDirectory(pastaFila);
-            try
-            {
-                api.Prefixes.Add($"http://127.0.0.1:{porta}/");
-                api.Start();
-                RegistryConfig.SavePrintJobConfig(new PrintJobMonitorConfig
-                {
-                    IsEnabled = true,
-                    ApiUrl = $"http://127.0.0.1:{porta}/bilhetagem",
-                    PrintersToBill = { new BilledPrinter { QueueName = fila, IpAddress = "127.0.0.2", SerialNumber = "PHBQB04040" } }
-                });
-                File.WriteAllText(Path.Combine(pastaFila, "tmp"), "maria\nPC-01\nrelatorio.pdf\n");
-                File.Move(Path.Combine(pastaFila, "tmp"), Path.Combine(pastaFila, "43"));
-                await worker.StartAsync(CancellationToken.None);
-                await Ambiente.Esperar(() => log.Tem("INICIADO"), 30);
-                File.Delete(Path.Combine(pastaFila, "43"));
-
-                var ctx = await api.GetContextAsync().WaitAsync(TimeSpan.FromSeconds(30));
-                var payload = JObject.Parse(await new StreamReader(ctx.Request.InputStream).ReadToEndAsync());
-                ctx.Response.Close();
-
-                Assert.Equal(43, (int)payload["JobId"]);
-                Assert.Equal(0, (int)payload["PageCount"]);
-            }
-            finally
-            {
-                await worker.StopAsync(CancellationToken.None);
-                Directory.Delete(pastaFila, true);
-            }
         }
     }
 }
