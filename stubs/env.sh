@@ -107,6 +107,12 @@ down() {
     rm -rf "$RUN" "/etc/netns/$NS"
 }
 
+# Sobe a tela virtual :99 do Xvfb dentro do namespace e espera o seu socket.
+tela() {
+    iniciar xvfb Xvfb :99 -screen 0 1280x900x24 -nolisten tcp
+    for _ in $(seq 50); do [ -S /tmp/.X11-unix/X99 ] && break; sleep 0.1; done
+}
+
 # Roda um comando dentro do namespace, mantendo o diretório e o ambiente atuais.
 run() {
     ns_up || up
@@ -124,8 +130,7 @@ case "$cmd" in
         cd "$ROOT"
         dotnet build 003_ObneVia
         up
-        iniciar xvfb Xvfb :99 -screen 0 1280x900x24 -nolisten tcp
-        for _ in $(seq 50); do [ -S /tmp/.X11-unix/X99 ] && break; sleep 0.1; done
+        tela
         # Impressoras instaladas que o stand-in do WMI (stubs/Wmi) informa
         export OBNEVIA_WMI_JSON="${OBNEVIA_WMI_JSON:-$ROOT/stubs/Wmi/printers.json}"
         # Fontes do Windows que os formulários pedem (stubs/fonts.conf)
@@ -149,8 +154,7 @@ case "$cmd" in
         # na tela :99 do Xvfb (os formulários precisam dela).
         dotnet build tests/ObneVia.Desktop.Tests
         pacotes="$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')"
-        iniciar xvfb Xvfb :99 -screen 0 1280x900x24 -nolisten tcp
-        for _ in $(seq 50); do [ -S /tmp/.X11-unix/X99 ] && break; sleep 0.1; done
+        tela
         DISPLAY=:99 FONTCONFIG_FILE="$ROOT/stubs/fonts.conf" ip netns exec "$NS" mono "$pacotes/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" \
             tests/ObneVia.Desktop.Tests/bin/Debug/net48/ObneVia.Desktop.Tests.dll || rc=$?
         exit $rc
