@@ -89,9 +89,8 @@ namespace ObneVia
                         lblResultado.Text = $"Erro ao carregar página: {page.ErrorMessage}";
                         return;
                     }
+                    // O seletor lê de novo o texto da caixa quando ele muda
                     rtbHtml.Text = page.Content;
-                    // Cada página nova recebe um seletor novo
-                    selector = new HtmlElementSelector(rtbHtml);
                     lblResultado.Text = $"Página carregada ({page.Content.Length} caracteres).";
                 };
 
