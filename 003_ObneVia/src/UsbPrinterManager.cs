@@ -47,10 +47,10 @@ namespace ObneVia
                 {
                     return JsonConvert.DeserializeObject<List<UsbPrinter>>(File.ReadAllText(filePath)) ?? new List<UsbPrinter>();
                 }
-                catch
+                catch (Exception ex)
                 {
-                    // Em caso de erro de leitura/parse, retorna lista vazia
-                    return new List<UsbPrinter>();
+                    // Em caso de erro de leitura/parse, não devolve lista vazia: o próximo salvamento apagaria os registros do arquivo
+                    throw new IOException($"Erro ao ler as impressoras USB salvas em {filePath}: {ex.Message}", ex);
                 }
             }
             return new List<UsbPrinter>();

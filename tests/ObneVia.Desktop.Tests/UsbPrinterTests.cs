@@ -26,6 +26,8 @@ public class UsbPrinterTests
             UsbPrinterManager.SaveUsbPrinters(new List<UsbPrinter> { new UsbPrinter { Name = "HP", SerialNumber = "S1", PageCount = 42, Notes = "obs" } });
             var lida = Assert.Single(UsbPrinterManager.LoadUsbPrinters());
             Assert.Equal(("HP", "S1", 42L, "obs"), (lida.Name, lida.SerialNumber, lida.PageCount, lida.Notes));
+            File.WriteAllText(arquivo, "[{\"Name\": \"HP\",");
+            Assert.Throws<IOException>(() => UsbPrinterManager.LoadUsbPrinters());
         }
         finally
         {
