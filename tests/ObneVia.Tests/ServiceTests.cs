@@ -255,7 +255,8 @@ namespace ObneVia.Tests
                 }
                 Assert.True(await tarefa);
                 Assert.Equal("99.0.0", RegistryConfig.GetPendingUpdate());
-                await Ambiente.Esperar(() => File.Exists(cmdLog) && File.ReadAllText(cmdLog).Length > cmdAntes, 10);
+                // O stand-in do cmd.exe grava a chamada e depois o .bat: espera o fim do registro
+                await Ambiente.Esperar(() => File.Exists(cmdLog) && File.ReadAllText(cmdLog).Substring(cmdAntes).Contains("--- fim"), 10);
                 var chamada = File.ReadAllText(cmdLog).Substring(cmdAntes);
                 Assert.StartsWith("cmd.exe /c ", chamada);
                 Assert.Contains("Setup-Monitor-PriroRia-99.0.0.exe\" /VERYSILENT", chamada);
