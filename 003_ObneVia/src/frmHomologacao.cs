@@ -41,12 +41,13 @@ namespace ObneVia
             VersionCode snmpVersion = VersionCode.V1;
 
             // The callbacks fire on the worker thread, so every control access below has to be
-            // marshalled back with Invoke.
+            // marshalled back with Invoke, and none once the window is closed and disposed.
             await Task.Run(() =>
             {
                 SnmpHelper.WalkWithProgress(
                     ipAddress, community, startOid, timeoutParaWalkCompleto, snmpVersion,
                     dataLine => {
+                        if (!IsHandleCreated) return; // Janela fechada: o walk segue, mas não escreve mais nela
                         // InvokeRequired is true when called from the Task.Run thread, and false
                         // only if the helper calls back on the UI thread.
                         if (rtbResultadoSnmp.InvokeRequired)
@@ -64,6 +65,7 @@ namespace ObneVia
                         }
                     },
                     errorMessage => {
+                        if (!IsHandleCreated) return; // Janela fechada: o walk segue, mas não escreve mais nela
                         if (rtbResultadoSnmp.InvokeRequired)
                         {
                             rtbResultadoSnmp.Invoke(new Action(() =>
@@ -79,6 +81,7 @@ namespace ObneVia
                         }
                     },
                     () => {
+                        if (!IsHandleCreated) return; // Janela fechada: o walk segue, mas não escreve mais nela
                         // Re-enables Buscar and prints the end marker in a single UI-thread call.
                         if (btnBuscar.InvokeRequired)
                         {
