@@ -83,6 +83,23 @@ public class HttpConfigTests : IDisposable
     }
 
     [Fact]
+    public void ElementSelector_PathFollowsTheEditorText()
+    {
+        using (var box = new RichTextBox())
+        {
+            var selector = new HtmlElementSelector(box);
+            box.Text = "<html><body><p>123</p></body></html>";
+            box.Select(box.Text.IndexOf("123"), 3);
+            Assert.Equal("//html/body/p", selector.GetXPathFromSelection());
+
+            // Outra página no editor: o caminho vem do texto novo, não da árvore anterior
+            box.Text = "<html><body><div>456</div></body></html>";
+            box.Select(box.Text.IndexOf("456"), 3);
+            Assert.Equal("//html/body/div", selector.GetXPathFromSelection());
+        }
+    }
+
+    [Fact]
     public void SaveOids_BlankCellRemovesOverrideFromSavedPrinter()
     {
         var printer = new MonitoredPrinter { IpAddress = "10.77.0.99", ModelName = "Modelo" };

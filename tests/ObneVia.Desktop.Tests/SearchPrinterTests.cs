@@ -62,4 +62,12 @@ public class SearchPrinterTests
         Assert.Equal(254, local.Count);
         Assert.Equal(("10.77.0.1", "10.77.0.254"), (local.First(), local.Last()));
     }
+
+    [Fact]
+    public void EditRange_KeepsTheSavedEndIp()
+    {
+        // Formulário do Mono: o stubs/env.sh test dá a tela do Xvfb (DISPLAY)
+        using (var form = new frmEditNetworkRange(new NetworkRange { StartIP = "10.77.0.5", EndIP = "10.77.0.30" }))
+            Assert.Equal("10.77.0.30", form.Range.EndIP);
+    }
 }
