@@ -151,12 +151,13 @@ case "$cmd" in
         rc=0
         ip netns exec "$NS" dotnet test tests/ObneVia.Tests --no-build || rc=$?
         # Testes do aplicativo desktop: no Mono, com o xunit.console do pacote xunit.runner.console,
-        # na tela :99 do Xvfb (os formulários precisam dela).
+        # na tela :99 do Xvfb (os formulários precisam dela), um teste por vez: o WinForms do Mono e a
+        # libgdiplus não aceitam formulários criados ao mesmo tempo em várias threads.
         dotnet build tests/ObneVia.Desktop.Tests
         pacotes="$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')"
         tela
         DISPLAY=:99 FONTCONFIG_FILE="$ROOT/stubs/fonts.conf" ip netns exec "$NS" mono "$pacotes/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" \
-            tests/ObneVia.Desktop.Tests/bin/Debug/net48/ObneVia.Desktop.Tests.dll || rc=$?
+            tests/ObneVia.Desktop.Tests/bin/Debug/net48/ObneVia.Desktop.Tests.dll -parallel none || rc=$?
         exit $rc
         ;;
     *) echo "uso: $0 up|down|run CMD...|test|desktop|service" >&2; exit 2 ;;
