@@ -112,7 +112,7 @@ namespace ObneVia.Core
         public static bool ShouldUseHttp(MonitoredPrinter printer, PrinterModel printerModel, string fieldName)
         {
             // Verificar configurações HTTP personalizadas primeiro
-            if (printer.HttpDataConfigs != null && printer.HttpDataConfigs.TryGetValue(fieldName, out var customConfig))
+            if (printer.HttpDataConfigs != null && printer.HttpDataConfigs.TryGetValue(fieldName, out _))
             {
                 // Having an entry is enough: even a null config chooses HTTP, and then the caller
                 // reports the config as missing.

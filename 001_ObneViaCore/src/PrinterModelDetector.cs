@@ -127,13 +127,8 @@ namespace ObneVia.Core
                 .ToList();
 
             // 7. Retorna todos os candidatos ordenados por score (melhor match primeiro)
-            if (orderedCandidates.Any())
-            {
-                return orderedCandidates;
-            }
-            
             // The list may be empty; callers should treat the first element as the best guess.
-            return orderedCandidates; // Retorna lista vazia
+            return orderedCandidates;
         }
 
         public static string ExtractBrand(string modelString)
@@ -159,10 +154,8 @@ namespace ObneVia.Core
             var normalized = RemoveNonAlphanumeric(modelName).ToLower();
             
             // The Replace calls are applied one after another: "wfc" has already become
-            // "workforcec" after the first call, so the second never matches. The remaining three
-            // calls leave the text unchanged.
-            normalized = normalized.Replace("wf", "workforce").Replace("wfc", "workforcec")
-                                  .Replace("sp", "sp").Replace("mx", "mx").Replace("mfc", "mfc");
+            // "workforcec" after the first call, so the second never matches.
+            normalized = normalized.Replace("wf", "workforce").Replace("wfc", "workforcec");
             
             return normalized;
         }

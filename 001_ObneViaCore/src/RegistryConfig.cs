@@ -17,7 +17,7 @@ public static class RegistryConfig
     /// Stores the full URL, not the slug, so a later change of SelectedServer does not rewrite a
     /// URL that was already saved.
     /// </summary>
-    private const string ValueName = "ApiUrl";
+    private const string ApiUrlValueName = "ApiUrl";
     
     // Templates para os dois servidores disponíveis
     public const string Servidor1Template = "https://api.plataforma-a.example/{slug}/receberInfos";
@@ -88,11 +88,11 @@ public static class RegistryConfig
             return string.Empty;
             
         // Procura por padrões como ".br/SLUG/receberInfos"
-        var regex = System.Text.RegularExpressions.Regex.Match(fullUrl, @"\.br/(.*?)/receberInfos");
+        var match = System.Text.RegularExpressions.Regex.Match(fullUrl, @"\.br/(.*?)/receberInfos");
         // The lazy group stops at the first "/receberInfos" after ".br/", so a slug containing '/'
         // is returned whole, e.g. "a/b".
-        if (regex.Success && regex.Groups.Count > 1)
-            return regex.Groups[1].Value;
+        if (match.Success && match.Groups.Count > 1)
+            return match.Groups[1].Value;
             
         return string.Empty;
     }
@@ -207,13 +207,13 @@ public static class RegistryConfig
             // Looked up before the key is checked so that the default URL follows the selected
             // server; this opens the registry a second time.
             int serverNum = GetSelectedServer();
-            using var key = OpenReadKey(ValueName);
+            using var key = OpenReadKey(ApiUrlValueName);
             string defaultUrl = ConstructUrlFromSlug(DefaultSlug, serverNum);
             
             if (key != null)
             {
                 // The default is returned only when the key exists but has no ApiUrl value.
-                var value = key.GetValue(ValueName, defaultUrl);
+                var value = key.GetValue(ApiUrlValueName, defaultUrl);
                 if (value != null)
                 {
                     return value.ToString()!;
@@ -237,7 +237,7 @@ public static class RegistryConfig
             using var key = OpenWriteKey();
             if (key == null) return;
             
-            key.SetValue(ValueName, url);
+            key.SetValue(ApiUrlValueName, url);
             System.Diagnostics.Debug.WriteLine($"[RegistryConfig] ApiUrl salvo: {url}");
         }
         catch (Exception ex)

@@ -179,7 +179,7 @@ public static class SnmpHelper
         // Cancelled by either the caller's token or timeoutTotal, whichever comes first.
         var linkedCts = System.Threading.CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, totalTimeoutCts.Token);
         
-        // Lista de OIDs f importantes para a impressão
+        // Lista de OIDs importantes para a impressão
         string[] commonRootOids = new[] { 
             "1.3.6.1.2.1.1",      // System MIB
             "1.3.6.1.2.1.25.3.2.1", // Device identification
@@ -275,8 +275,6 @@ public static class SnmpHelper
                         {
                             try 
                             {
-                                using var localTimeoutCts = new System.Threading.CancellationTokenSource(individualTimeout);
-                                
                                 // Executar o walk com os parâmetros corretos
                                 Messenger.Walk(
                                     versionToTry,
@@ -323,13 +321,10 @@ public static class SnmpHelper
                             }
                             
                             // Atualizar OID para continuar do último encontrado
-                            if (partialResults.Count > 0)
-                            {
-                                var lastOid = partialResults.Last().Id;
-                                // Resumes just past the last returned OID by adding 1 to its last
-                                // arc, e.g. 1.3.6.1.2.1.1.9 becomes 1.3.6.1.2.1.1.10.
-                                currentOid = GetNextOid(lastOid);
-                            }
+                            var lastOid = partialResults.Last().Id;
+                            // Resumes just past the last returned OID by adding 1 to its last
+                            // arc, e.g. 1.3.6.1.2.1.1.9 becomes 1.3.6.1.2.1.1.10.
+                            currentOid = GetNextOid(lastOid);
                             
                             // Prioridade para próxima tentativa: usar mesmo protocolo
                             versionsToTry = new[] { versionToTry, versionToTry == VersionCode.V1 ? VersionCode.V2 : VersionCode.V1 };
