@@ -84,7 +84,7 @@ namespace ObneVia.Service
 
             _logger.LogInformation("Job #{jobId} INICIADO na impressora {ip}. Consultando contador SNMP...", payload.JobId, printerInfo.IpAddress);
 
-            // Ação 1: Consulta o contador ANTES de o job ser completamente processado.
+            // Consulta o contador ANTES de o job ser completamente processado.
             var leituraAntes = SnmpHelper.GetAsync(printerInfo.IpAddress, OidContadorGeral, 4000);
             // Guarda o estado antes de aguardar a leitura: um job curto que termine durante ela
             // ainda é encontrado na conclusão, que aguarda a mesma leitura.
@@ -134,7 +134,7 @@ namespace ObneVia.Service
                         pageCount = 0;
                     }
 
-                    // Ação 3: Preenche a contagem no objeto de payload
+                    // Preenche a contagem no objeto de payload
                     var finalPayload = state.Payload;
                     // The int cast truncates silently if the difference exceeds int.MaxValue; with
                     // a non-negative difference below that, e.g. 15230 - 15218 = 12, the value is

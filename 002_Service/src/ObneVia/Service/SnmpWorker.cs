@@ -26,13 +26,13 @@ namespace ObneVia.Service
         
         // OIDs comuns para número de série adicionais
         private readonly string[] _serialNumberOids = new string[] {
-            "1.3.6.1.2.1.43.5.1.1.17.1",  // OID padrão da maioria das impressoras
+            SerialNumberOid,  // OID padrão da maioria das impressoras
             "1.3.6.1.4.1.367.3.2.1.2.1.4.0", // Ricoh
-            "1.3.6.1.4.1.641.6.3.1.1.7.1.1", // Samsung
-            "1.3.6.1.4.1.2435.2.4.3.2.1.5.0", // Epson
-            "1.3.6.1.4.1.1248.1.2.2.1.1.1.5.1", // Kyocera
+            "1.3.6.1.4.1.641.6.3.1.1.7.1.1", // Lexmark
+            "1.3.6.1.4.1.2435.2.4.3.2.1.5.0", // Brother
+            "1.3.6.1.4.1.1248.1.2.2.1.1.1.5.1", // Epson
             "1.3.6.1.4.1.11.2.3.9.4.2.1.1.3.3.0", // HP
-            "1.3.6.1.4.1.40093.1.1.1.5"  // Canon
+            "1.3.6.1.4.1.40093.1.1.1.5"
         };
         
         private readonly SemaphoreSlim _ipScanSemaphore = new SemaphoreSlim(20); // Limitar a 20 tarefas concorrentes
@@ -843,8 +843,7 @@ namespace ObneVia.Service
                     
                     if (!string.IsNullOrEmpty(brand) && deviceModel.StartsWith(brand, StringComparison.OrdinalIgnoreCase))
                     {
-                        var modeloDoDispositivo = deviceModel.Substring(brand.Length).TrimStart();
-                        payload.Modelo = modeloDoDispositivo;
+                        payload.Modelo = deviceModel.Substring(brand.Length).TrimStart();
                     }
                     else 
                     { 
@@ -865,16 +864,16 @@ namespace ObneVia.Service
                 var otherModelCompleted = await Task.WhenAny(modelTask, Task.Delay(SnmpTimeout));
                 if (otherModelCompleted == modelTask)
                 {
-                    var teste = await modelTask;
-                    if (!string.IsNullOrEmpty(payload.Brand) && payload.Brand != "N/A" && !string.IsNullOrEmpty(teste) && teste != "N/A" 
-                        && !teste.Contains("Erro") && !teste.Contains("Timeout")
-                        && teste.StartsWith(payload.Brand, StringComparison.OrdinalIgnoreCase))
+                    var systemDescription = await modelTask;
+                    if (!string.IsNullOrEmpty(payload.Brand) && payload.Brand != "N/A" && !string.IsNullOrEmpty(systemDescription) && systemDescription != "N/A" 
+                        && !systemDescription.Contains("Erro") && !systemDescription.Contains("Timeout")
+                        && systemDescription.StartsWith(payload.Brand, StringComparison.OrdinalIgnoreCase))
                     {
-                        payload.Modelo = teste.Substring(payload.Brand.Length).TrimStart();
+                        payload.Modelo = systemDescription.Substring(payload.Brand.Length).TrimStart();
                     }
                     else
                     {
-                        payload.Modelo = teste;
+                        payload.Modelo = systemDescription;
                     }
                 }
                 else
@@ -886,11 +885,7 @@ namespace ObneVia.Service
             }
 
             // Obtém o número de série da impressora
-            string? modelSerialOid = null;
-            if (effectiveOids.TryGetValue("NumeroSerie", out string? serialOid))
-            {
-                modelSerialOid = serialOid;
-            }
+            effectiveOids.TryGetValue("NumeroSerie", out string? modelSerialOid);
             
             // A temporary copy carries the current IP, so the serial read goes to the new address
             // without changing the printer's stored IP yet.
@@ -1268,8 +1263,8 @@ namespace ObneVia.Service
                     return modelCheck != "Timeout";
                 }
                 
-                var deviceModel = await SnmpHelper.GetAsync(ipAddress, UniversalModelOid, 3000);
-                return deviceModel != "Timeout";
+                var snmpResult = await SnmpHelper.GetAsync(ipAddress, UniversalModelOid, 3000);
+                return snmpResult != "Timeout";
             }
             catch
             {
@@ -1717,8 +1712,7 @@ namespace ObneVia.Service
                 
                 if (snmpCompleted == snmpTask)
                 {
-                    string value = await snmpTask;
-                    return value;
+                    return await snmpTask;
                 }
                 else
                 {
