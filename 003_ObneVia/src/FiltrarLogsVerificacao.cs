@@ -640,26 +640,26 @@ namespace ObneVia
                         // Aplica filtros
                         if (filterForm.ShowOnlySuccess)
                         {
-                            filteredLogs = filteredLogs.Where(e => e != null && e.WasSuccess).ToList();
+                            filteredLogs = filteredLogs.Where(entry => entry != null && entry.WasSuccess).ToList();
                         }
                         
                         if (filterForm.ShowOnlyPrinters)
                         {
-                            filteredLogs = filteredLogs.Where(e => e != null && e.IsPrinter).ToList();
+                            filteredLogs = filteredLogs.Where(entry => entry != null && entry.IsPrinter).ToList();
                         }
                         
                         if (filterForm.ShowOnlySNMP)
                         {
-                            filteredLogs = filteredLogs.Where(e => e != null && e.HasSNMPResponse).ToList();
+                            filteredLogs = filteredLogs.Where(entry => entry != null && entry.HasSNMPResponse).ToList();
                         }
                         
                         // IPFilter comes trimmed from the dialog, so text made only of spaces
                         // counts as no IP filter.
                         if (!string.IsNullOrWhiteSpace(filterForm.IPFilter))
                         {
-                            filteredLogs = filteredLogs.Where(e => e != null && 
-                                                     e.IPAddress != null &&
-                                                     e.IPAddress.Contains(filterForm.IPFilter)).ToList();
+                            filteredLogs = filteredLogs.Where(entry => entry != null && 
+                                                     entry.IPAddress != null &&
+                                                     entry.IPAddress.Contains(filterForm.IPFilter)).ToList();
                         }
                         
                         // Atualiza a visualização com os logs filtrados

@@ -298,7 +298,7 @@ namespace ObneVia
                 }
                 else
                 {
-                    SetStatus($"Modelo não encontrado...", true);
+                    SetStatus("Modelo não encontrado...", true);
 
                     // Fallback: tenta uma busca genérica para pelo menos mostrar algumas informações
                     this.BeginInvoke(new Action(() =>
@@ -452,8 +452,8 @@ namespace ObneVia
                 }
 
                 // Adiciona um botão para visualizar logs de depuração de impressoras Pantum
-                if ((_currentPrinter.ModelName.Contains("Pantum", StringComparison.OrdinalIgnoreCase) ||
-                    _currentPrinter.ModelName.Contains("BM5100", StringComparison.OrdinalIgnoreCase)))
+                if (_currentPrinter.ModelName.Contains("Pantum", StringComparison.OrdinalIgnoreCase) ||
+                    _currentPrinter.ModelName.Contains("BM5100", StringComparison.OrdinalIgnoreCase))
                 {
                     // Adiciona o botão se houver logs disponíveis
                     var logs = HttpPrinterHelper.GetPantumDebugLogs(_currentPrinter.IpAddress);
@@ -518,7 +518,7 @@ namespace ObneVia
 
                         // Verifica se o campo tem configuração HTTP
                         var fieldName = dgvDetalhes.Rows[e.RowIndex].Cells[0].Value?.ToString();
-                        bool hasHttpConfig = (_currentPrinter.HttpDataConfigs?.ContainsKey(fieldName) ?? false);
+                        bool hasHttpConfig = _currentPrinter.HttpDataConfigs?.ContainsKey(fieldName) ?? false;
 
                         // Desabilita o item de menu de remover se não houver configuração HTTP
                         menuItemRemoveHttp.Enabled = hasHttpConfig;
@@ -1055,7 +1055,7 @@ namespace ObneVia
                         txtSnmpWalkResults.AppendText("Por favor aguarde, o processo será o mais rápido possível..." + Environment.NewLine + Environment.NewLine);
                     });
 
-                    // Utilizar a versão avançada do método WalkWithProgressAsync
+                    // Utilizar a versão avançada do método WalkWithProgress
                     await SnmpHelper.WalkWithProgressAdvancedAsync(
                         ip,
                         "public",

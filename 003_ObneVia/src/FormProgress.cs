@@ -257,8 +257,7 @@ namespace ObneVia
                 {
                     using var sc = new System.ServiceProcess.ServiceController(serviceName);
                     sc.Refresh(); // Atualizar para garantir que obtenha o status mais recente
-                    var status = sc.Status.ToString();
-                    return status;
+                    return sc.Status.ToString();
                 }
                 catch
                 {

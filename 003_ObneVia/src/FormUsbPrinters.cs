@@ -5,7 +5,6 @@ using System.ComponentModel;
 using System.Drawing;
 using System.Linq;
 using System.Net.Http;
-using System.Text;
 using System.Windows.Forms;
 using Newtonsoft.Json;
 using ObneVia.Core;

@@ -111,13 +111,13 @@ namespace ObneVia
                     if (contextLength > 0)
                     {
                         string context = htmlContent.Substring(contextStart, contextLength);
-                        var keywordMatch = Regex.Matches(context, @"(Serial|Número de Série|Contador|Counter|Total|Pages|Páginas|Toner)[^<>]*</", RegexOptions.IgnoreCase);
+                        var keywordMatches = Regex.Matches(context, @"(Serial|Número de Série|Contador|Counter|Total|Pages|Páginas|Toner)[^<>]*</", RegexOptions.IgnoreCase);
 
-                        if (keywordMatch.Count > 0)
+                        if (keywordMatches.Count > 0)
                         {
                             // The last match is the keyword nearest to the selection, because the
                             // window ends where the selection begins.
-                            string keyword = keywordMatch[keywordMatch.Count - 1].Groups[1].Value;
+                            string keyword = keywordMatches[keywordMatches.Count - 1].Groups[1].Value;
                             // This assumes a label/value table layout, where the value sits in the
                             // cell right after the cell holding the keyword.
                             contextualXPath = $"//td[contains(text(), '{keyword}')]/following-sibling::td[1]";
